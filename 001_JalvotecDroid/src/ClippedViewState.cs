@@ -1,0 +1,21 @@
+using Android.Graphics;
+
+namespace Jalvotec.Droid
+{
+    /// <summary>
+    /// Per-view mask bitmap, its canvas and the masking paint used by ClippedViewTemplate.
+    /// </summary>
+    public class ClippedViewState
+    {
+        public readonly Paint Paint = ClippedViewTemplate.CreatePaint();
+        public Bitmap MaskBitmap;
+        public Canvas MaskCanvas;
+
+        public void SetupBitmap(int w, int h)
+        {
+            // Alpha8 stores only alpha, one byte per pixel, which is all the mask needs.
+            MaskBitmap = Bitmap.CreateBitmap(w, h, Bitmap.Config.Alpha8);
+            MaskCanvas = new Canvas(MaskBitmap);
+        }
+    }
+}

@@ -1,0 +1,82 @@
+using System;
+using Android.Graphics.Drawables;
+using Android.Views;
+using Android.Widget;
+using Jalvotec.Core;
+namespace Jalvotec.Droid
+{
+	public static class NoiseLevelTools
+	{
+		/// <summary>
+		/// Rows follow NoiseLevel minus one; column 0 is inherited, column 1 explicit.
+		/// </summary>
+		static readonly int[,] NoiseIcons = new int[,] {
+			{ Resource.Drawable.n_none, Resource.Drawable.n_none_selected },
+			{ Resource.Drawable.n_some, Resource.Drawable.n_some_selected },
+			{ Resource.Drawable.n_lots, Resource.Drawable.n_lots_selected }
+		};
+
+		public static int GetNoiseIconId (Forum forum)
+		{
+			return GetNoiseIconId (forum.NoiseLevelInfo.Value, !forum.NoiseLevelInfo.IsInherited);
+		}
+
+		public static int GetNoiseIconId (NoiseLevel n, bool isExplicit)
+		{
+			// Assumes None, Some and Lots are 1, 2 and 3; any other value indexes outside the
+			// table.
+			var noiseIndex = (int)n - 1;
+			var explicitIndex = isExplicit ? 1 : 0;
+
+			var iconId = NoiseIcons [noiseIndex, explicitIndex];
+			return iconId;
+		}
+
+		public static int GetNoiseIconIdForDialog(this NoiseLevel v)
+		{
+			switch (v)
+			{
+			// Count is the "use team setting" choice and gets its own icon.
+			case NoiseLevel.Count:
+				return Resource.Drawable.n_lots_sel_drawable;
+			case NoiseLevel.Lots:
+				return Resource.Drawable.n_lots;
+			case NoiseLevel.None:
+				return Resource.Drawable.n_none;
+			case NoiseLevel.Some:
+				return Resource.Drawable.n_some;
+			default:
+				throw new NotImplementedException ();
+			}
+		}
+
+		public static string GetDescription(this NoiseLevel noiseLevel)
+		{
+			switch(noiseLevel)
+			{
+			case NoiseLevel.Lots:
+				return "see unread counts, get notified";
+			case NoiseLevel.None:
+				return "no counts and notifications";
+			case NoiseLevel.Some:
+				return "see unread counts";
+			case NoiseLevel.Count:
+				return "use team setting";
+			default:
+				throw new NotImplementedException ();
+			}
+		}
+	}
+
+	public class NoiseLevelWrapper
+	{
+		public NoiseLevelWrapper(NoiseLevel noiseLevel, bool isExplicit = true)
+		{
+			IsExplicit = isExplicit;
+			NoiseLevel = noiseLevel;
+		}
+	
+		public readonly NoiseLevel NoiseLevel;
+		public readonly bool IsExplicit;
+	}
+}

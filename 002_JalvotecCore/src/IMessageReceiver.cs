@@ -1,0 +1,10 @@
+namespace Jalvotec.Core
+{
+    /// <summary>
+    /// Returns whether the message was handled by this receiver.
+    /// </summary>
+    internal interface IMessageReceiver
+    {
+        bool ReceiveMessage(UnicastMessageData message);
+    }
+}

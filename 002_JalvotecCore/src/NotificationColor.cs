@@ -1,0 +1,10 @@
+namespace Jalvotec.Core
+{
+    /// <summary>
+    /// Notification colors, ordered from None up to Red.
+    /// </summary>
+    public enum NotificationColor
+    {
+        None, Gray, Black, Red
+    }
+}
