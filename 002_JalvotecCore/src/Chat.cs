@@ -1036,7 +1036,7 @@ namespace Jalvotec.Core
 			}
 
 			var dialog = RosterItem as Dialog;
-			if (dialog != null && dialog.Presence == PresenceStatus.Stealth)
+			if (dialog != null && dialog.Presence == Presence.Stealth)
 			{
 				// In a dialog with a stealth peer, that peer is listed in notify_ids.
 				jsonData ["notify_ids"] = new JArray((object[])ListTools.AsArray(dialog.Id));
@@ -1237,7 +1237,7 @@ namespace Jalvotec.Core
 
         private void HandleSocketStateChanged(SocketState state)
         {
-            if (state == SocketState.Disconnected)
+            if (state == SocketState.Lost)
             {
                 // Typing states cannot be reset over a lost connection, so all of them are
                 // cleared.

@@ -191,6 +191,7 @@ namespace Jalvotec.Core
                     case Presence.Online: return "a";
                     case Presence.Mobile: return "b";
                     case Presence.InvitationPending: return "f";
+                    case Presence.Stealth: return "c";
                 }
 
                 // Reached only if a Presence value is added without an icon here.

@@ -8,15 +8,15 @@ namespace Jalvotec.Core
 {
     /// <summary>
     /// Socket states run Closed, Opening, AwaitingAccount, then Ready; the triggers below move
-    /// between them.
+    /// between them. Lost is a dropped connection, kept apart from a user's Close.
     /// </summary>
     enum SocketState
     {
-        Closed, Opening, AwaitingAccount, Ready
+        Closed, Opening, AwaitingAccount, Ready, Lost
     }
 
     enum SocketTrigger
     {
-        Open, FinishOpen, SyncAccount, Close
+        Open, FinishOpen, SyncAccount, Close, Lose
     }
 }

@@ -5,6 +5,6 @@ namespace Jalvotec.Core
     /// </summary>
     public enum NotificationColor
     {
-        None, Gray, Black, Red
+        None, White, Gray, Black, Blue, Green, Yellow, Red
     }
 }

@@ -5,6 +5,6 @@ namespace Jalvotec.Core
     /// </summary>
     public enum Presence
     {
-        Offline, Online, Away, Mobile, InvitationPending
+        Offline, Online, Away, Mobile, InvitationPending, Stealth
     }
 }

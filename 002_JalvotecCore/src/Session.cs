@@ -181,7 +181,7 @@ namespace Jalvotec.Core
 					SendPresenceSingle(msg.OrgId);
 			});
 
-			_dash.TeamsSyncFinishedObservable.Subscribe(HandleTeamsSyncFinished);
+			_dash.TeamsSyncFinishedObservable.Subscribe(_ => HandleTeamsSyncFinished());
 		}
 
 		private void SetupModels()

@@ -29,17 +29,23 @@ namespace Jalvotec.Core {
             Configure(SocketState.Closed)
                 .OnEntry(CloseTransition)
                 .Permit(SocketTrigger.Open, SocketState.Opening);
+            Configure(SocketState.Lost)
+                .OnEntry(CloseTransition)
+                .Permit(SocketTrigger.Open, SocketState.Opening);
             Configure(SocketState.Opening)
                 .OnEntryFrom(_openTrigger, OpeningTransition)
                 .Permit(SocketTrigger.Close, SocketState.Closed)
+                .Permit(SocketTrigger.Lose, SocketState.Lost)
                 .Permit(SocketTrigger.FinishOpen, SocketState.AwaitingAccount);
             Configure(SocketState.AwaitingAccount)
                 .OnEntry(GeneralTransition)
                 .Permit(SocketTrigger.Close, SocketState.Closed)
+                .Permit(SocketTrigger.Lose, SocketState.Lost)
                 .Permit(SocketTrigger.SyncAccount, SocketState.Ready);
             Configure(SocketState.Ready)
                 .OnEntry(GeneralTransition)
-                .Permit(SocketTrigger.Close, SocketState.Closed);
+                .Permit(SocketTrigger.Close, SocketState.Closed)
+                .Permit(SocketTrigger.Lose, SocketState.Lost);
         }
 
         internal Socket(IWebSocketFactory wsFactory, string wsUrl)
@@ -164,15 +170,21 @@ namespace Jalvotec.Core {
         }
 
         /// <summary>
-        /// A transport close or error moves the machine to Closed through the same locked path as a
-        /// user-initiated close.
+        /// A transport close or error moves the machine to Lost, which closes the transport like a
+        /// user's Close but lets the session reconnect.
         /// </summary>
         void IWebSocketHost.Closed() {
-            Close();
+            Lose();
         }
 
         void IWebSocketHost.Error() {
-            Close();
+            Lose();
+        }
+
+        private void Lose() {
+            lock(_sync) {
+                FireSafe(SocketTrigger.Lose);
+            }
         }
 
         private void Receive(UnicastMessageData message) {

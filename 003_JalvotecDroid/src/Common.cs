@@ -1,5 +1,5 @@
 using RestSharp;
-using RestSharp.Contrib;
+using System.Web;
 using RestSharp.Deserializers;
 using RestSharp.Serializers;
 
@@ -245,12 +245,12 @@ namespace Jalvotec.Droid
 		{
 			get
 			{
-				return this._restClient.BaseUrl;
+				return this._restClient.BaseUrl?.OriginalString;
 			}
 
 			set
 			{
-				this._restClient.BaseUrl = value;
+				this._restClient.BaseUrl = value == null ? null : new Uri(value);
 			}
 		}
 
@@ -324,7 +324,7 @@ namespace Jalvotec.Droid
 
 		public IRestRequest AddFile(string name, Action<Stream> writer, string fileName, string contentType)
 		{
-			this._restRequest.AddFile(name, writer, fileName, contentType);
+			this._restRequest.AddFile(name, writer, fileName, 0, contentType);
 			return this;
 		}
 
@@ -907,12 +907,12 @@ namespace Jalvotec.Droid
 		{
 			get
 			{
-				return this.Implementation.RootElement;
+				return (this.Implementation as RestSharp.Serialization.Xml.IXmlSerializer)?.RootElement;
 			}
 
 			set
 			{
-				this.Implementation.RootElement = value;
+				if (this.Implementation is RestSharp.Serialization.Xml.IXmlSerializer xml) xml.RootElement = value;
 			}
 		}
 
@@ -920,12 +920,12 @@ namespace Jalvotec.Droid
 		{
 			get
 			{
-				return this.Implementation.Namespace;
+				return (this.Implementation as RestSharp.Serialization.Xml.IXmlSerializer)?.Namespace;
 			}
 
 			set
 			{
-				this.Implementation.Namespace = value;
+				if (this.Implementation is RestSharp.Serialization.Xml.IXmlSerializer xml) xml.Namespace = value;
 			}
 		}
 
@@ -933,12 +933,12 @@ namespace Jalvotec.Droid
 		{
 			get
 			{
-				return this.Implementation.DateFormat;
+				return (this.Implementation as RestSharp.Serialization.Xml.IXmlSerializer)?.DateFormat;
 			}
 
 			set
 			{
-				this.Implementation.DateFormat = value;
+				if (this.Implementation is RestSharp.Serialization.Xml.IXmlSerializer xml) xml.DateFormat = value;
 			}
 		}
 

@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+
+namespace Jalvotec.Core
+{
+    public abstract class Roster
+    {
+        public abstract void ClearFilter();
+    }
+
+    /// <summary>
+    /// The visible roster items of one kind, sorted, and narrowed by a text filter on the name.
+    /// </summary>
+    public abstract class Roster<T> : Roster where T : RosterItem
+    {
+        private readonly BehaviorSubject<string> _filter = new BehaviorSubject<string>(string.Empty);
+
+        protected Roster(IObservable<IReadOnlyList<RosterItem>> rosterItems)
+        {
+            var items = rosterItems.CombineLatest(_filter, (all, filter) =>
+                Sort(all.OfType<T>().Where(i => i.IsVisible &&
+                    (i.Name ?? string.Empty).IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)).ToReadOnlyList()).Replay(1);
+            items.Connect();
+            Items = items;
+        }
+
+        public IObservable<IReadOnlyList<T>> Items { get; }
+
+        public string Filter
+        {
+            get { return _filter.Value; }
+            set { _filter.OnNext(value ?? string.Empty); }
+        }
+
+        public override void ClearFilter()
+        {
+            Filter = string.Empty;
+        }
+
+        protected abstract IEnumerable<T> Sort(IEnumerable<T> items);
+    }
+
+    public class DialogsRoster : Roster<Dialog>
+    {
+        private readonly TeamUpdater _teamUpdater;
+        private readonly TeamsRoster _teamsRoster;
+
+        internal DialogsRoster(TeamUpdater teamUpdater, TeamsRoster teamsRoster, IObservable<IReadOnlyList<RosterItem>> rosterItems)
+            : base(rosterItems)
+        {
+            _teamUpdater = teamUpdater;
+            _teamsRoster = teamsRoster;
+        }
+
+        protected override IEnumerable<Dialog> Sort(IEnumerable<Dialog> items)
+        {
+            return items.OrderBy(d => d.CreateKey());
+        }
+    }
+
+    public class ForumsRoster : Roster<Forum>
+    {
+        private readonly TeamUpdater _teamUpdater;
+        private readonly TeamsRoster _teamsRoster;
+
+        internal ForumsRoster(TeamUpdater teamUpdater, TeamsRoster teamsRoster, IObservable<IReadOnlyList<RosterItem>> rosterItems)
+            : base(rosterItems)
+        {
+            _teamUpdater = teamUpdater;
+            _teamsRoster = teamsRoster;
+        }
+
+        protected override IEnumerable<Forum> Sort(IEnumerable<Forum> items)
+        {
+            return items.OrderBy(f => f.CreateKey());
+        }
+    }
+
+    /// <summary>
+    /// The account's teams by name; collapsing one hides its rooms and people from the other
+    /// rosters.
+    /// </summary>
+    public class TeamsRoster
+    {
+        private readonly RosterItemManager _dash;
+
+        internal TeamsRoster(IObservable<IReadOnlyList<Team>> teams, RosterItemManager dash)
+        {
+            _dash = dash;
+            Teams = teams.Select(t => t.OrderBy(team => team.Name, StringComparer.OrdinalIgnoreCase).ToReadOnlyList());
+        }
+
+        public IObservable<IReadOnlyList<Team>> Teams { get; }
+
+        /// <summary>
+        /// Only the profile is changed here; the list refreshes when the Teams stream publishes
+        /// again.
+        /// </summary>
+        public void ToggleTeamCollapsed(Team team)
+        {
+            _dash.CurrentAccount.Profile.SetTeamCollapsed(team.Id, !team.IsCollapsed);
+        }
+    }
+}
