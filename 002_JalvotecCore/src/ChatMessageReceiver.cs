@@ -89,13 +89,14 @@ namespace Jalvotec.Core
         }
 
         /// <summary>
-        /// Without params the message is taken as it stands (an own message not yet sent), so its
-        /// mentions of self and links are not looked for. Mention highlighting also renders the
-        /// HTML form.
+        /// A server dialog id is turned into the chat id. Without params the message is taken as
+        /// it stands (an own message not yet sent), so its mentions of self and links are not
+        /// looked for. Mention highlighting also renders the HTML form.
         /// </summary>
         public DecodedMessage DecodeMessage(string chatId, MessageData m, bool withParams = true, bool highlightMentions = false)
         {
             var account = _dash.CurrentAccount;
+            chatId = account == null ? chatId : ToChatId(chatId);
             var data = m.Params?["data"] as JObject;
             var text = m.Params?.Value<string>("text") ?? string.Empty;
             var fromId = m.From?.Id;

@@ -216,6 +216,7 @@ namespace Jalvotec.Core
 		private void HandleTeamsSyncFinished()
 		{
 			SendPendingMessages();
+			SendCheck();
 		}
 
 		public bool OpenChat(string chatId)
