@@ -32,7 +32,10 @@ public sealed class JalvotecServer : IDisposable, IAsyncDisposable
 	}
 
 	/// <summary>Starts the server with the given data (the JSON of a data file) on a loopback URL; port 0 picks a free port.</summary>
-	public static JalvotecServer Start(string dataJson, string url = "http://127.0.0.1:0")
+	public static JalvotecServer Start(string dataJson, string url = "http://127.0.0.1:0") => Start(dataJson, url, console: false);
+
+	/// <summary>With <paramref name="console"/> the host stops on Ctrl+C and SIGTERM; in-process it leaves the signals alone.</summary>
+	internal static JalvotecServer Start(string dataJson, string url, bool console)
 	{
 		var state = ServerState.Load(dataJson);
 		var uri = new Uri(url);
@@ -45,6 +48,7 @@ public sealed class JalvotecServer : IDisposable, IAsyncDisposable
 		builder.WebHost.UseUrls(bind);
 		builder.Logging.SetMinimumLevel(LogLevel.Warning);
 		builder.Services.Configure<HostOptions>(o => o.ShutdownTimeout = TimeSpan.FromSeconds(3));
+		if (!console) builder.Services.AddSingleton<IHostLifetime, QuietLifetime>();
 		var app = builder.Build();
 		var hub = new SocketHub(state);
 		var rest = new Rest(state);
@@ -81,6 +85,13 @@ public sealed class JalvotecServer : IDisposable, IAsyncDisposable
 
 	public void Dispose() => StopAsync().GetAwaiter().GetResult();
 	public ValueTask DisposeAsync() => new(StopAsync());
+}
+
+/// <summary>A host lifetime that leaves the process's signals alone (for servers started inside tests).</summary>
+internal sealed class QuietLifetime : IHostLifetime
+{
+	public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+	public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }
 
 /// <summary>The REST calls. Each reads its parameters, then computes its answer under the state lock, then writes it.</summary>

@@ -22,7 +22,7 @@ public static class Program
 		data ??= Path.Combine(AppContext.BaseDirectory, "sample-data.json");
 		if (!File.Exists(data)) { Console.Error.WriteLine("data file not found: " + data); return 2; }
 
-		using var server = JalvotecServer.Start(File.ReadAllText(data), url);
+		using var server = JalvotecServer.Start(File.ReadAllText(data), url, console: true);
 		Console.WriteLine($"Jalvotec server listening on {server.BaseUrl} (WebSocket {server.WebSocketUrl}), data {data}");
 		Console.WriteLine("Press Ctrl+C to stop.");
 		server.Stopping.WaitHandle.WaitOne(); // the host stops itself on Ctrl+C and SIGTERM
