@@ -4,6 +4,7 @@ using Android.Views;
 using Android.Widget;
 using Android.Runtime;
 using Java.Lang;
+using Jalvotec.Core;
 
 namespace Jalvotec.Droid
 {
@@ -83,12 +84,6 @@ namespace Jalvotec.Droid
 		}
 
 		protected abstract int LayoutId { get; }
-	}
-
-	public interface IHomogenousListAdapter
-	{
-		Java.Lang.Object GetItem(int position);
-		int ItemViewType { get; set; }
 	}
 
 	public static class StaticListAdapter

@@ -370,12 +370,12 @@ namespace Jalvotec.Droid
 
 			switch (change.HistoryChangeType)
 			{
-			case HistoryChangeType.Clear:
+			case HistoryChangeType.NewChat:
 				ReloadHistory();
 				break;
-			// AppendHead carries newer messages, AppendTail an older page fetched on scrolling to
+			// NewItems carries newer messages, NewPage an older page fetched on scrolling to
 			// the top.
-			case HistoryChangeType.AppendHead:
+			case HistoryChangeType.NewItems:
 				{
 					var count = change.NewItems.Count;
 					// A single new message is inserted individually; larger batches are loaded in
@@ -391,7 +391,7 @@ namespace Jalvotec.Droid
 					RenderChatHints();
 				}
 				break;
-			case  HistoryChangeType.AppendTail:
+			case  HistoryChangeType.NewPage:
 				{
 					InsertOlderPage(change.NewItems);
 					RenderChatHints();
@@ -720,7 +720,7 @@ namespace Jalvotec.Droid
 			// the chat's default.
 			if (_lastMessage != null)
 			{
-			    CurrentMessageType = _chat.HasMarkdownByDefault ? MessageType.Markdown : MessageType.Plain;
+			    CurrentMessageType = _chat.HasMarkdownByDefault ? MessageType.Markdown : MessageType.Text;
 				_inputView.Text = string.Empty;
 				_lastMessage = null;
 			    _isEditing.OnNext(false);
@@ -746,7 +746,7 @@ namespace Jalvotec.Droid
 			get
 			{
 				return _markdownEnabled.Value ? MessageType.Markdown :
-				_codeEnabled.Value? MessageType.Code : MessageType.Plain;
+				_codeEnabled.Value? MessageType.Code : MessageType.Text;
 			}
 			set
 			{
@@ -852,7 +852,7 @@ namespace Jalvotec.Droid
 
 		void HandleUploadStarted()
 		{
-			_chatsHost.ShowProgressDialog(indeterminate: true);
+			_chatsHost.ShowProgressDialog(cancelable: true, indeterminate: false);
 		}
 
 		public override void OnActivityResult(int requestCode, int resultCode, Intent data)
@@ -962,10 +962,10 @@ namespace Jalvotec.Droid
 			case FragmentTags.NoiseLevel:
 				// Index maps to the dialog order: 0 All, 1 Default, 2 Reduced; any higher index
 				// means Off.
-				var noiseLevel = index == 0 ? NoiseLevel.All :
-					index == 1 ? NoiseLevel.Default : 
-					index == 2 ? NoiseLevel.Reduced :
-					NoiseLevel.Off;
+				var noiseLevel = index == 0 ? NoiseLevel.Follow :
+					index == 1 ? NoiseLevel.Auto : 
+					index == 2 ? NoiseLevel.Watch :
+					NoiseLevel.Ignore;
 				_chat.SetNoiseLevel(noiseLevel);
 				break;
 			default:

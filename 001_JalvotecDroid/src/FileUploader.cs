@@ -79,11 +79,11 @@ namespace Jalvotec.Droid
 
 		void HandleUploadStatusChanged (UploadStatusArgs s)
 		{
-			if (s.Status == UploadStatus.Progress) {
+			if (s.Status == UploadStatus.InProgress) {
 				HandleUploadProgressUpdated(s.Progress);
 			}
 			else {
-				// Any status other than Progress ends the upload; the URL is only passed on when
+				// Any status other than InProgress ends the upload; the URL is only passed on when
 				// it is not an error.
 				UploadComplete(s.Url, s.Status == UploadStatus.Error);
 			}

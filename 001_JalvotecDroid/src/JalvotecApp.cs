@@ -111,6 +111,9 @@ namespace Jalvotec.Droid
 			ThreadRunner.Init(new UIThreadRunner(new Handler()));
 
 			Instance = this;
+			// The socket closes while no activity is started and reconnects when one starts.
+			GlobalStart += () => Session.IsActive = true;
+			GlobalStop += () => Session.IsActive = false;
 			// The Android ID can be null. Crash reporting is then attached without a user
 			// identifier.
 			var ad = Android.Provider.Settings.Secure.GetString (this.ContentResolver, Android.Provider.Settings.Secure.AndroidId);
@@ -184,25 +187,25 @@ namespace Jalvotec.Droid
 			return session;
 		}
 
-		public static void ShowToast(int textId, bool longLength=false) {
+		public static void ShowToast(int textId, bool isLong=false) {
 			var c = global::Android.App.Application.Context;
 			var text = c.Resources.GetString(textId);
-			ShowToast(text, longLength);
+			ShowToast(text, isLong);
 		}
 
 		/// <summary>
 		/// The value is shown through its ToString, so a null value throws.
 		/// </summary>
-		public static void ShowToast<T>(T text, bool longLength=false) {
-			ShowToast(text.ToString(), longLength);
+		public static void ShowToast<T>(T text, bool isLong=false) {
+			ShowToast(text.ToString(), isLong);
 		}
 
 		/// <summary>
 		/// Uses the application context, so no activity is needed. It must be called on a thread
 		/// that has a looper.
 		/// </summary>
-		public static void ShowToast(string text, bool longLength=false) {
-			Toast.MakeText(Android.App.Application.Context, text, longLength ? ToastLength.Long : ToastLength.Short).Show();
+		public static void ShowToast(string text, bool isLong=false) {
+			Toast.MakeText(Android.App.Application.Context, text, isLong ? ToastLength.Long : ToastLength.Short).Show();
 		}
 
 		/// <summary>

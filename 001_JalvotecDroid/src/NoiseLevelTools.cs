@@ -16,14 +16,14 @@ namespace Jalvotec.Droid
 			{ Resource.Drawable.n_lots, Resource.Drawable.n_lots_selected }
 		};
 
-		public static int GetNoiseIconId (Forum forum)
+		public static int GetNoiseIconId (this Forum forum)
 		{
 			return GetNoiseIconId (forum.NoiseLevelInfo.Value, !forum.NoiseLevelInfo.IsInherited);
 		}
 
 		public static int GetNoiseIconId (NoiseLevel n, bool isExplicit)
 		{
-			// Assumes None, Some and Lots are 1, 2 and 3; any other value indexes outside the
+			// Assumes Ignore, Watch and Follow are 1, 2 and 3; any other value indexes outside the
 			// table.
 			var noiseIndex = (int)n - 1;
 			var explicitIndex = isExplicit ? 1 : 0;
@@ -36,14 +36,14 @@ namespace Jalvotec.Droid
 		{
 			switch (v)
 			{
-			// Count is the "use team setting" choice and gets its own icon.
-			case NoiseLevel.Count:
+			// Auto is the "use team setting" choice and gets its own icon.
+			case NoiseLevel.Auto:
 				return Resource.Drawable.n_lots_sel_drawable;
-			case NoiseLevel.Lots:
+			case NoiseLevel.Follow:
 				return Resource.Drawable.n_lots;
-			case NoiseLevel.None:
+			case NoiseLevel.Ignore:
 				return Resource.Drawable.n_none;
-			case NoiseLevel.Some:
+			case NoiseLevel.Watch:
 				return Resource.Drawable.n_some;
 			default:
 				throw new NotImplementedException ();
@@ -54,13 +54,13 @@ namespace Jalvotec.Droid
 		{
 			switch(noiseLevel)
 			{
-			case NoiseLevel.Lots:
+			case NoiseLevel.Follow:
 				return "see unread counts, get notified";
-			case NoiseLevel.None:
+			case NoiseLevel.Ignore:
 				return "no counts and notifications";
-			case NoiseLevel.Some:
+			case NoiseLevel.Watch:
 				return "see unread counts";
-			case NoiseLevel.Count:
+			case NoiseLevel.Auto:
 				return "use team setting";
 			default:
 				throw new NotImplementedException ();

@@ -7,6 +7,7 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using Jalvotec.Core;
+using Dialog = Android.App.Dialog;
 
 namespace Jalvotec.Droid
 {
@@ -21,9 +22,9 @@ namespace Jalvotec.Droid
 		}
 
 		/// <summary>
-		/// Starts at NoiseLevel.Count, the value described as "use team setting".
+		/// Starts at NoiseLevel.Auto, the value described as "use team setting".
 		/// </summary>
-		public readonly Observable<NoiseLevel> Value = new Observable<NoiseLevel> (NoiseLevel.Count);
+		public readonly Observable<NoiseLevel> Value = new Observable<NoiseLevel> (NoiseLevel.Auto);
 
 		public event Action<NoisePreference, NoiseLevel> Changed;
 

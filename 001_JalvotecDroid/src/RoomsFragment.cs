@@ -8,12 +8,8 @@ using Android.Support.V4.App;
 using Android.Views;
 using Android.Widget;
 using Jalvotec.Core;
-using Jalvotec.Core.Entity;
-using Jalvotec.Droid.Adapters;
-using Jalvotec.Droid.Views;
 
 using Com.Nostra13.Universalimageloader.Core;
-using Jalvotec.Droid.Tools;
 
 namespace Jalvotec.Droid
 {
@@ -67,6 +63,7 @@ namespace Jalvotec.Droid
 
 		private void AddNewRoom ()
 		{
+			this.StartActivity<AddNewRoomActivity> ();
 		}
 		
 	}

@@ -4,7 +4,6 @@ using Jalvotec.Core.Data;
 using Android.Text;
 using Android.Webkit;
 using Java.Lang;
-using Jalvotec.Core.Markup;
 
 namespace Jalvotec.Droid
 {

@@ -11,7 +11,6 @@ using Android.Views;
 using Jalvotec.Core;
 using Android.Runtime;
 using Java.Lang;
-using Jalvotec.Droid.Views;
 
 namespace Jalvotec.Droid
 {	

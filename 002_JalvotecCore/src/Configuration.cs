@@ -13,10 +13,10 @@ namespace Jalvotec
         public const string ANDROID_FLURRY_API_KEY = "JALVOTEC_FLURRY_KEY";
         public const string BRAMETIA_ANDROID_RAYGUN_API_KEY = "JALVOTEC_RAYGUN_KEY";
 
-        private static readonly Uri Server = new Uri(Environment.GetEnvironmentVariable("JALVOTEC_SERVER") ?? "http://127.0.0.1:5080/");
+        private static Uri Server => new Uri(Environment.GetEnvironmentVariable("JALVOTEC_SERVER") ?? "http://127.0.0.1:5080/");
 
-        public static readonly string BRAMETIA_REST_BASE_URL = Server.GetLeftPart(UriPartial.Authority);
+        public static string BRAMETIA_REST_BASE_URL => Server.GetLeftPart(UriPartial.Authority);
 
-        public static readonly string BRAMETIA_WS_URL = (Server.Scheme == "https" ? "wss://" : "ws://") + Server.Authority + "/ws";
+        public static string BRAMETIA_WS_URL => (Server.Scheme == "https" ? "wss://" : "ws://") + Server.Authority + "/ws";
     }
 }

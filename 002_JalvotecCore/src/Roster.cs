@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using System.Threading.Tasks;
 
 namespace Jalvotec.Core
 {
@@ -59,6 +60,21 @@ namespace Jalvotec.Core
         {
             return items.OrderBy(d => d.CreateKey());
         }
+
+        /// <summary>
+        /// The teams the account may invite people to: accepted ones it owns or whose non-admins
+        /// may invite.
+        /// </summary>
+        public IObservable<IReadOnlyList<Team>> InvitableTeams => _teamsRoster.Teams.Select(teams =>
+            teams.Where(t => !t.AcceptPending && (t.IsOwner || !t.Profile.NonAdminsInviteDisabled)).ToReadOnlyList());
+
+        /// <summary>
+        /// True when an invitation failed.
+        /// </summary>
+        public Task<bool> InvitePeople(Team team, IList<string> emails, IList<string> forumIds)
+        {
+            return _teamUpdater.InvitePeople(team.Id, emails, forumIds);
+        }
     }
 
     public class ForumsRoster : Roster<Forum>
@@ -76,6 +92,21 @@ namespace Jalvotec.Core
         protected override IEnumerable<Forum> Sort(IEnumerable<Forum> items)
         {
             return items.OrderBy(f => f.CreateKey());
+        }
+
+        /// <summary>
+        /// The teams the account may add rooms to: accepted ones it owns or whose non-admins may
+        /// add rooms.
+        /// </summary>
+        public IObservable<IReadOnlyList<Team>> TeamsAllowingNewForums => _teamsRoster.Teams.Select(teams =>
+            teams.Where(t => !t.AcceptPending && (t.IsOwner || !t.Profile.NonAdminsAddForumDisabled)).ToReadOnlyList());
+
+        /// <summary>
+        /// True when the room could not be created.
+        /// </summary>
+        public Task<bool> CreateForum(Team team, string name, IList<string> memberIds)
+        {
+            return _teamUpdater.CreateForum(team, name, memberIds);
         }
     }
 

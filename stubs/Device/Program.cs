@@ -1,0 +1,145 @@
+// The host's part of the Android stand-in: a console program that plays the phone. It creates
+// the app's Application, runs OnCreate and starts the launcher activity, as Android would, then
+// reads one command a line from standard input and prints the screen after each.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Android.App;
+using Android.Content;
+using Android.Webkit;
+using Android.Widget;
+using Jalvotec.Droid;
+
+namespace Jalvotec.Device
+{
+	public static class Program
+	{
+		const string Help = @"commands (ids are the layout's id names):
+  show                          print the screen
+  tap ID                        tap a view
+  type ID TEXT                  replace the text of a view with TEXT
+  menu ID                       choose an options menu item
+  row ID N                      tap row N (from 0) of a list
+  back | up                     go back | press Up in the action bar
+  links ID                      list the links of the page a web view shows
+  open ID URL                   let a web view navigate to URL
+  file PATH | camera PATH       answer the pending file-pick or camera request with a file
+  register [TOKEN]              answer the push service's registration request
+  push ROOM SENDER DIRECT TEXT  deliver a push message (DIRECT is true or false)
+  notification tap|swipe        tap or swipe away the notification
+  wait SECONDS                  let the app run
+  quit";
+
+		public static int Main(string[] args)
+		{
+			var dir = AppContext.BaseDirectory;
+			AndroidHost.RegisterResources(Path.Combine(dir, "Resources"), typeof(Resource));
+			AndroidHost.RegisterAssets(Path.Combine(dir, "Assets"));
+			AndroidHost.PreferencesFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Jalvotec", "shared_prefs");
+			AndroidHost.CreateApplication();
+			AndroidHost.StartMainActivity();
+			Console.WriteLine(Help);
+			Show();
+			string line;
+			while ((line = Console.ReadLine()) != null)
+			{
+				line = line.Trim();
+				if (line.Length == 0 || line.StartsWith("#"))
+					continue;
+				Console.WriteLine("> " + line);
+				if (line == "quit")
+					break;
+				try
+				{
+					Run(line.Split(' ', 2)[0], line.Contains(' ') ? line.Split(' ', 2)[1] : string.Empty);
+				}
+				catch (Exception e)
+				{
+					Console.WriteLine("error: " + e.Message);
+				}
+				Show();
+			}
+			return 0;
+		}
+
+		/// <summary>
+		/// Lets the app answer, then prints what it shows.
+		/// </summary>
+		static void Show()
+		{
+			AndroidHost.RunFor(TimeSpan.FromSeconds(1));
+			Console.WriteLine(AndroidHost.ScreenText());
+		}
+
+		static Android.Views.View View(string idName) =>
+			AndroidHost.FindView(AndroidHost.IdOf(idName) ?? throw new ArgumentException("no id " + idName))
+			?? throw new ArgumentException("no view #" + idName + " on screen");
+
+		static AndroidHost.ExternalRequest Pending =>
+			AndroidHost.PendingRequests.LastOrDefault() ?? throw new InvalidOperationException("no request is waiting for an answer");
+
+		static void Run(string command, string rest)
+		{
+			var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+			switch (command)
+			{
+				case "show":
+					break;
+				case "tap":
+					AndroidHost.Tap(View(words[0]));
+					break;
+				case "type":
+					AndroidHost.Type((TextView)View(words[0]), rest.Substring(words[0].Length).TrimStart(), replaceAll: true);
+					break;
+				case "menu":
+					AndroidHost.ChooseMenuItem(AndroidHost.IdOf(words[0]) ?? throw new ArgumentException("no id " + words[0]));
+					break;
+				case "row":
+					AndroidHost.TapRow((AdapterView)View(words[0]), int.Parse(words[1]));
+					break;
+				case "back":
+					AndroidHost.Back();
+					break;
+				case "up":
+					AndroidHost.PressUp();
+					break;
+				case "links":
+					var page = new HttpClient().GetStringAsync(((WebView)View(words[0])).Url).Result;
+					foreach (Match link in Regex.Matches(page, "href=\"([^\"]+)\"[^>]*>([^<]*)<"))
+						Console.WriteLine("  " + link.Groups[2].Value + ": " + System.Net.WebUtility.HtmlDecode(link.Groups[1].Value));
+					break;
+				case "open":
+					AndroidHost.Navigate((WebView)View(words[0]), words[1]);
+					break;
+				case "file":
+					AndroidHost.AnswerFilePick(Pending, words[0]);
+					break;
+				case "camera":
+					AndroidHost.AnswerCamera(Pending, words[0]);
+					break;
+				case "register":
+					var token = words.Length > 0 ? words[0] : "device-" + Guid.NewGuid().ToString("N");
+					AndroidHost.SendBroadcast(new Intent(PushReceiver.RegistrationAction).PutExtra("registration_id", token));
+					break;
+				case "push":
+					AndroidHost.SendBroadcast(new Intent(PushReceiver.ReceiveAction)
+						.PutExtra("room_id", words[0]).PutExtra("sender_name", words[1]).PutExtra("direct", words[2])
+						.PutExtra("text", string.Join(" ", words.Skip(3))));
+					break;
+				case "notification":
+					var id = AndroidHost.Notifications.Keys.First();
+					if (words[0] == "swipe") AndroidHost.SwipeNotification(id);
+					else AndroidHost.TapNotification(id);
+					break;
+				case "wait":
+					AndroidHost.RunFor(TimeSpan.FromSeconds(double.Parse(words[0], System.Globalization.CultureInfo.InvariantCulture)));
+					break;
+				default:
+					Console.WriteLine(Help);
+					break;
+			}
+		}
+	}
+}
