@@ -326,6 +326,21 @@ namespace Android.App
 			UiHandler.Post(() => Destroy(a, true));
 		}
 
+		// Ends a run as the phone ending the app's process would: every activity is destroyed from
+		// the top, then the queue, the records and the preferences kept in memory are dropped.
+		public static void Reset()
+		{
+			Init();
+			while (TopActivity != null) Destroy(TopActivity, false);
+			lock (Looper.MainLooper.Lock) Looper.MainLooper.Clear();
+			DialogList.Clear();
+			lock (Prefs) Prefs.Clear();
+			lock (Toasts) Toasts.Clear();
+			lock (Notifications) Notifications.Clear();
+			lock (ExternalRequests) ExternalRequests.Clear();
+			lock (Broadcasts) Broadcasts.Clear();
+		}
+
 		// Pause, hand back a result, resume the one below (if asked), stop, destroy.
 		static void Destroy(Activity a, bool resumeBelow)
 		{

@@ -142,6 +142,8 @@ namespace Android.OS
 			lock (_lock) _queue.RemoveAll(m => m.Token == token);
 		}
 
+		internal void Clear() => _queue.Clear();
+
 		// Takes the earliest message due by now, or null.
 		internal Message TakeDue()
 		{

@@ -34,14 +34,9 @@ namespace Jalvotec.Device
 
 		public static int Main(string[] args)
 		{
-			var dir = AppContext.BaseDirectory;
-			AndroidHost.RegisterResources(Path.Combine(dir, "Resources"), typeof(Resource));
-			AndroidHost.RegisterAssets(Path.Combine(dir, "Assets"));
-			AndroidHost.PreferencesFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Jalvotec", "shared_prefs");
-			AndroidHost.CreateApplication();
-			AndroidHost.StartMainActivity();
+			Start();
 			Console.WriteLine(Help);
-			Show();
+			Console.WriteLine(AndroidHost.ScreenText());
 			string line;
 			while ((line = Console.ReadLine()) != null)
 			{
@@ -53,24 +48,40 @@ namespace Jalvotec.Device
 					break;
 				try
 				{
-					Run(line.Split(' ', 2)[0], line.Contains(' ') ? line.Split(' ', 2)[1] : string.Empty);
+					Execute(line);
 				}
 				catch (Exception e)
 				{
 					Console.WriteLine("error: " + e.Message);
 				}
-				Show();
+				Console.WriteLine(AndroidHost.ScreenText());
 			}
 			return 0;
 		}
 
 		/// <summary>
-		/// Lets the app answer, then prints what it shows.
+		/// Starts the app as the phone does: its Application, then the launcher activity. The app's
+		/// data and preferences live under the user's local application data.
 		/// </summary>
-		static void Show()
+		public static void Start()
 		{
+			var dir = AppContext.BaseDirectory;
+			AndroidHost.Reset();
+			AndroidHost.RegisterResources(Path.Combine(dir, "Resources"), typeof(Resource));
+			AndroidHost.RegisterAssets(Path.Combine(dir, "Assets"));
+			AndroidHost.PreferencesFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Jalvotec", "shared_prefs");
+			AndroidHost.CreateApplication();
+			AndroidHost.StartMainActivity();
 			AndroidHost.RunFor(TimeSpan.FromSeconds(1));
-			Console.WriteLine(AndroidHost.ScreenText());
+		}
+
+		/// <summary>
+		/// Runs one command line, then lets the app answer for a second.
+		/// </summary>
+		public static void Execute(string line)
+		{
+			Run(line.Split(' ', 2)[0], line.Contains(' ') ? line.Split(' ', 2)[1] : string.Empty);
+			AndroidHost.RunFor(TimeSpan.FromSeconds(1));
 		}
 
 		static Android.Views.View View(string idName) =>
