@@ -18,8 +18,9 @@ namespace Jalvotec.Device
 	{
 		const string Help = @"commands (ids are the layout's id names):
   show                          print the screen
-  tap ID                        tap a view
+  tap ID|TEXT                   tap a view, by id or by the text it shows
   type ID TEXT                  replace the text of a view with TEXT
+  done ID                       press the keyboard's Done key in a text field
   menu ID                       choose an options menu item
   row ID N                      tap row N (from 0) of a list
   back | up                     go back | press Up in the action bar
@@ -84,9 +85,16 @@ namespace Jalvotec.Device
 			AndroidHost.RunFor(TimeSpan.FromSeconds(1));
 		}
 
-		static Android.Views.View View(string idName) =>
-			AndroidHost.FindView(AndroidHost.IdOf(idName) ?? throw new ArgumentException("no id " + idName))
-			?? throw new ArgumentException("no view #" + idName + " on screen");
+		/// <summary>
+		/// A view by its id name, or else the text view on screen that shows exactly that text.
+		/// </summary>
+		static Android.Views.View View(string idOrText)
+		{
+			var id = AndroidHost.IdOf(idOrText);
+			var view = id != null ? AndroidHost.FindView(id.Value)
+				: AndroidHost.AllViews(AndroidHost.ScreenRoot).OfType<TextView>().FirstOrDefault(v => v.Text == idOrText);
+			return view ?? throw new ArgumentException("no view " + idOrText + " on screen");
+		}
 
 		static AndroidHost.ExternalRequest Pending =>
 			AndroidHost.PendingRequests.LastOrDefault() ?? throw new InvalidOperationException("no request is waiting for an answer");
@@ -99,10 +107,13 @@ namespace Jalvotec.Device
 				case "show":
 					break;
 				case "tap":
-					AndroidHost.Tap(View(words[0]));
+					AndroidHost.Tap(View(rest));
 					break;
 				case "type":
 					AndroidHost.Type((TextView)View(words[0]), rest.Substring(words[0].Length).TrimStart(), replaceAll: true);
+					break;
+				case "done":
+					AndroidHost.PressImeAction((TextView)View(words[0]), Android.Views.InputMethods.ImeAction.Done);
 					break;
 				case "menu":
 					AndroidHost.ChooseMenuItem(AndroidHost.IdOf(words[0]) ?? throw new ArgumentException("no id " + words[0]));
