@@ -615,7 +615,8 @@ namespace Android.Views
 			Decor.OwnWindow = this;
 			ActionBarContainer = new FrameLayout(context) { Id = Android.Resource.Id.ActionBarContainer };
 			Content = new FrameLayout(context) { Id = Android.Resource.Id.Content };
-			Decor.AddView(ActionBarContainer, new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent));
+			// The action bar is a fixed 56dp high, so a custom view that matches its parent stays in it.
+			Decor.AddView(ActionBarContainer, new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, (int)(56 * AndroidHost.DisplayMetrics.Density)));
 			Decor.AddView(Content, new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, 0, 1f));
 		}
 
@@ -705,6 +706,9 @@ namespace Android.Views
 			if (v.Visibility == ViewStates.Gone) { v.DesiredWidth = v.DesiredHeight = 0; MeasureCall(v, 0, 0); return; }
 			var lp = v.LayoutParameters;
 			int lw = lp?.Width ?? ViewGroup.LayoutParams.MatchParent, lh = lp?.Height ?? ViewGroup.LayoutParams.MatchParent;
+			// A weighted child sized 0 ("0dp") fills the share its parent hands it.
+			if (exact && lw == 0) lw = ViewGroup.LayoutParams.MatchParent;
+			if (exact && lh == 0) lh = ViewGroup.LayoutParams.MatchParent;
 			int desiredW = 0, desiredH = 0;
 			if (v is ViewGroup g)
 			{
