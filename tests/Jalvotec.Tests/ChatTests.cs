@@ -59,6 +59,14 @@ namespace Jalvotec.Tests
         }
 
         [Fact]
+        public void OpenChatIsMarkedRead()
+        {
+            var anna = SignedInChat("anna@example.com", "anna-pass", General);
+
+            WaitUntil(() => anna.RosterItem?.UnreadCount == 0 && anna.RosterItem.ReadSeq > 0, "the read mark comes back");
+        }
+
+        [Fact]
         public void EditReplacesTheMessage()
         {
             var anna = SignedInChat("anna@example.com", "anna-pass", General);
@@ -101,7 +109,7 @@ namespace Jalvotec.Tests
             anna.UploadStatusChanged.Subscribe(s => { lock (statuses) statuses.Add(s); });
             var bytes = Encoding.UTF8.GetBytes("file body");
 
-            anna.Upload("notes.txt", new MemoryStream(bytes), bytes.Length, "text/plain");
+            anna.Upload("notes.png", new MemoryStream(bytes), bytes.Length, "image/png");
             WaitUntil(() => { lock (statuses) return statuses.Any(s => s.Status != UploadStatus.InProgress); }, "the upload ends");
             var done = statuses.Last();
             Assert.Equal(UploadStatus.Completed, done.Status);
@@ -109,7 +117,7 @@ namespace Jalvotec.Tests
             anna.SendMessage(done.Url, MessageType.Text, null);
 
             var carol = SignedInChat("carol@acme.example", "carol-pass", News);
-            WaitUntil(() => Find(carol, done.Url) != null, "carol sees the link");
+            WaitUntil(() => Find(carol, done.Url)?.Previews.Any(p => p.Url == done.Url) == true, "carol sees the link with its preview");
             Assert.Equal("file body", new HttpClient().GetStringAsync(done.Url).Result);
         }
 
