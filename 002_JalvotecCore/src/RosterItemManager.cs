@@ -238,7 +238,7 @@ namespace Jalvotec.Core
                 }
                 finished = _teamsAwaitingSync.Remove(team.Id) && _teamsAwaitingSync.Count == 0;
             }
-            HandleAccountChanged();
+            Publish();
             if (finished) _teamsSyncFinished.OnNext(Unit.Default);
         }
 
