@@ -65,8 +65,7 @@ namespace Jalvotec.Droid
 				return;
 			}
 			_message.Text = string.Empty;
-			var position = _method.SelectedItemPosition;
-			var method = position >= 0 && position < _methods.Items.Count ? _methods.Items[position] : null;
+			var method = _methods.ItemAt(_method.SelectedItemPosition);
 			if (method != null && method.IsEnterprise)
 			{
 				StartActivity(new Intent(this, typeof(EnterpriseLoginActivity)).PutExtra("0", Session.GetEnterpriseLoginUrl(email, method.Id)));

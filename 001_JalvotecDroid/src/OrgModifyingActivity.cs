@@ -46,14 +46,7 @@ namespace Jalvotec.Droid
 			KeepUntilDestroy(Teams.SubscribeOnUIThread(teams => _teams.Items = teams));
 		}
 
-		protected Team SelectedTeam
-		{
-			get
-			{
-				var position = _teamView.SelectedItemPosition;
-				return position >= 0 && position < _teams.Items.Count ? _teams.Items[position] : null;
-			}
-		}
+		protected Team SelectedTeam => _teams.ItemAt(_teamView.SelectedItemPosition);
 
 		async void Apply()
 		{

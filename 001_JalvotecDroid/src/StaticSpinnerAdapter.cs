@@ -35,6 +35,14 @@ namespace Jalvotec.Droid
             }
         }
 
+        /// <summary>
+        /// The item at a spinner's selected position, or the default when nothing is selected.
+        /// </summary>
+        public T ItemAt (int position)
+        {
+            return position >= 0 && position < _items.Count ? _items [position] : default (T);
+        }
+
         public View GetDropDownView (int position, View convertView, ViewGroup parent)
         {
             return GetView (position, convertView, parent);

@@ -18,9 +18,13 @@ namespace Jalvotec.Core
     public abstract class Roster<T> : Roster where T : RosterItem
     {
         private readonly BehaviorSubject<string> _filter = new BehaviorSubject<string>(string.Empty);
+        private protected readonly TeamUpdater _teamUpdater;
+        private readonly TeamsRoster _teamsRoster;
 
-        protected Roster(IObservable<IReadOnlyList<RosterItem>> rosterItems)
+        internal Roster(TeamUpdater teamUpdater, TeamsRoster teamsRoster, IObservable<IReadOnlyList<RosterItem>> rosterItems)
         {
+            _teamUpdater = teamUpdater;
+            _teamsRoster = teamsRoster;
             var items = rosterItems.CombineLatest(_filter, (all, filter) =>
                 Sort(all.OfType<T>().Where(i => i.IsVisible &&
                     (i.Name ?? string.Empty).IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)).ToReadOnlyList()).Replay(1);
@@ -42,18 +46,23 @@ namespace Jalvotec.Core
         }
 
         protected abstract IEnumerable<T> Sort(IEnumerable<T> items);
+
+        /// <summary>
+        /// The accepted teams the account owns, or whose non-admins are not kept from the change
+        /// that nonAdminsDisabled names.
+        /// </summary>
+        private protected IObservable<IReadOnlyList<Team>> TeamsAllowing(Func<TeamProfile, bool> nonAdminsDisabled)
+        {
+            return _teamsRoster.Teams.Select(teams =>
+                teams.Where(t => !t.AcceptPending && (t.IsOwner || !nonAdminsDisabled(t.Profile))).ToReadOnlyList());
+        }
     }
 
     public class DialogsRoster : Roster<Dialog>
     {
-        private readonly TeamUpdater _teamUpdater;
-        private readonly TeamsRoster _teamsRoster;
-
         internal DialogsRoster(TeamUpdater teamUpdater, TeamsRoster teamsRoster, IObservable<IReadOnlyList<RosterItem>> rosterItems)
-            : base(rosterItems)
+            : base(teamUpdater, teamsRoster, rosterItems)
         {
-            _teamUpdater = teamUpdater;
-            _teamsRoster = teamsRoster;
         }
 
         protected override IEnumerable<Dialog> Sort(IEnumerable<Dialog> items)
@@ -65,8 +74,7 @@ namespace Jalvotec.Core
         /// The teams the account may invite people to: accepted ones it owns or whose non-admins
         /// may invite.
         /// </summary>
-        public IObservable<IReadOnlyList<Team>> InvitableTeams => _teamsRoster.Teams.Select(teams =>
-            teams.Where(t => !t.AcceptPending && (t.IsOwner || !t.Profile.NonAdminsInviteDisabled)).ToReadOnlyList());
+        public IObservable<IReadOnlyList<Team>> InvitableTeams => TeamsAllowing(p => p.NonAdminsInviteDisabled);
 
         /// <summary>
         /// True when an invitation failed.
@@ -79,14 +87,9 @@ namespace Jalvotec.Core
 
     public class ForumsRoster : Roster<Forum>
     {
-        private readonly TeamUpdater _teamUpdater;
-        private readonly TeamsRoster _teamsRoster;
-
         internal ForumsRoster(TeamUpdater teamUpdater, TeamsRoster teamsRoster, IObservable<IReadOnlyList<RosterItem>> rosterItems)
-            : base(rosterItems)
+            : base(teamUpdater, teamsRoster, rosterItems)
         {
-            _teamUpdater = teamUpdater;
-            _teamsRoster = teamsRoster;
         }
 
         protected override IEnumerable<Forum> Sort(IEnumerable<Forum> items)
@@ -98,8 +101,7 @@ namespace Jalvotec.Core
         /// The teams the account may add rooms to: accepted ones it owns or whose non-admins may
         /// add rooms.
         /// </summary>
-        public IObservable<IReadOnlyList<Team>> TeamsAllowingNewForums => _teamsRoster.Teams.Select(teams =>
-            teams.Where(t => !t.AcceptPending && (t.IsOwner || !t.Profile.NonAdminsAddForumDisabled)).ToReadOnlyList());
+        public IObservable<IReadOnlyList<Team>> TeamsAllowingNewForums => TeamsAllowing(p => p.NonAdminsAddForumDisabled);
 
         /// <summary>
         /// True when the room could not be created.

@@ -285,8 +285,7 @@ namespace Jalvotec.Core
                 teams = _teams.Values.ToReadOnlyList();
                 foreach (var team in teams)
                 {
-                    var teamItems = items.Where(i => i.UnreadCountColor != NotificationColor.White &&
-                        (i is Forum ? ((Forum)i).TeamId == team.Id : ((Dialog)i).Memberships.Any(m => m.TeamId == team.Id))).ToList();
+                    var teamItems = items.Where(i => i.UnreadCountColor != NotificationColor.White && BelongsTo(i, team)).ToList();
                     team.UnreadCount = teamItems.Sum(i => i.UnreadCount);
                     team.UnreadCountColor = teamItems.Select(i => i.UnreadCountColor).DefaultIfEmpty(NotificationColor.None).Max();
                 }
