@@ -159,6 +159,11 @@ namespace Jalvotec.Droid
 				case Resource.Id.showPeople:
 					ShowPage(Resource.Id.peoplePage);
 					return true;
+				case Resource.Id.nextUnread:
+					var nextId = Session.FastForward();
+					if (nextId != null)
+						ShowChat(nextId);
+					return true;
 				case Resource.Id.openTeams:
 					StartActivity(typeof(TeamsRosterActivity));
 					return true;

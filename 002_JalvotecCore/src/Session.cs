@@ -696,10 +696,14 @@ namespace Jalvotec.Core
 			});
 		}
 
-		public void FastForward()
+		/// <summary>
+		/// Opens the next chat with unread messages and returns its id, or null when all are read.
+		/// </summary>
+		public string FastForward()
 		{
 			var nextId = _unreadManager.NextUnreadRosterItemId;
 			if (nextId != null) OpenChat(nextId);
+			return nextId;
 		}
 
 		private readonly ISubject<IReadOnlyList<LoginMethod>> _loginMethodsSubject =

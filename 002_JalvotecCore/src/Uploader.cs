@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -78,7 +79,17 @@ namespace Jalvotec.Core
             lock (_uploads)
             {
                 CancellationTokenSource cts;
-                if (_uploads.TryGetValue(context, out cts)) cts.Cancel();
+                if (!_uploads.TryGetValue(context, out cts)) return;
+                // The request's abort may throw once the body is being sent; the write stops at
+                // its next chunk either way, and the upload ends as Canceled.
+                try
+                {
+                    cts.Cancel();
+                }
+                catch (Exception ex)
+                {
+                    Debug.WriteLine(ex);
+                }
             }
         }
     }

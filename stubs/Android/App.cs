@@ -69,7 +69,7 @@ namespace Android.App
 
 		readonly LinearLayout _bar;
 		readonly TextView _title;
-		readonly FrameLayout _custom;
+		readonly FrameLayout _custom, _expanded;
 		bool _showTitle = true, _showCustom;
 
 		internal ActionBar(Window window)
@@ -79,7 +79,9 @@ namespace Android.App
 			_title = new TextView(context) { Id = Android.Resource.Id.ActionBarTitle };
 			_custom = new FrameLayout(context) { Visibility = ViewStates.Gone };
 			_bar.AddView(_title, new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent));
+			_expanded = new FrameLayout(context) { Visibility = ViewStates.Gone };
 			_bar.AddView(_custom, new LinearLayout.LayoutParams(0, ViewGroup.LayoutParams.WrapContent, 1f));
+			_bar.AddView(_expanded, new LinearLayout.LayoutParams(0, ViewGroup.LayoutParams.WrapContent, 1f));
 			window.ActionBarContainer.AddView(_bar, new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, (int)(56 * AndroidHost.DisplayMetrics.Density)));
 			Container = window.ActionBarContainer;
 		}
@@ -97,6 +99,27 @@ namespace Android.App
 		{
 			_custom.RemoveAllViews();
 			_custom.AddView(view, new FrameLayout.LayoutParams(layoutParams.Width, layoutParams.Height, layoutParams.Gravity));
+		}
+
+		// The menu item whose action view is expanded in the bar (a search view, for one), or null.
+		internal IMenuItem ExpandedItem { get; private set; }
+
+		// Shows the item's action view in the bar, in a frame with the item's id, over the title and
+		// custom view; null brings them back.
+		internal void ShowExpanded(IMenuItem item)
+		{
+			if (item == ExpandedItem) return;
+			ExpandedItem = item;
+			_expanded.RemoveAllViews();
+			if (item != null)
+			{
+				(item.ActionView.Parent as ViewGroup)?.RemoveView(item.ActionView);
+				_expanded.Id = item.ItemId;
+				_expanded.AddView(item.ActionView, new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent));
+			}
+			_expanded.Visibility = item != null ? ViewStates.Visible : ViewStates.Gone;
+			_title.Visibility = item == null && _showTitle ? ViewStates.Visible : ViewStates.Gone;
+			_custom.Visibility = item == null && _showCustom ? ViewStates.Visible : ViewStates.Gone;
 		}
 
 		public void SetDisplayHomeAsUpEnabled(bool showHomeAsUp) => DisplayHomeAsUp = showHomeAsUp;

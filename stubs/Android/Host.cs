@@ -219,13 +219,14 @@ namespace Android.App
 			return app;
 		}
 
-		// Starts the activity marked [Activity(MainLauncher = true)] (or the given type) and runs the queue.
+		// Starts the activity marked [Activity(MainLauncher = true)] (or the given type), before the
+		// starts the Application's OnCreate queued, as on a phone, and runs the queue.
 		public static Activity StartMainActivity(Type activityType = null)
 		{
 			activityType = activityType ?? AllTypes().FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t) && t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true)
 				?? throw new InvalidOperationException("No activity has [Activity(MainLauncher = true)]");
 			var context = Application.Context ?? CreateApplication();
-			StartActivity(context, new Intent(context, activityType).SetAction(Intent.ActionMain).AddCategory(Intent.CategoryLauncher).AddFlags(ActivityFlags.NewTask), -1, null);
+			Launch(activityType, new Intent(context, activityType).SetAction(Intent.ActionMain).AddCategory(Intent.CategoryLauncher).AddFlags(ActivityFlags.NewTask), null, -1, null);
 			RunPending();
 			return TopActivity;
 		}
@@ -339,6 +340,8 @@ namespace Android.App
 			lock (Notifications) Notifications.Clear();
 			lock (ExternalRequests) ExternalRequests.Clear();
 			lock (Broadcasts) Broadcasts.Clear();
+			_toastsShown = _requestsShown = 0;
+			Clipboard = _clipboardShown = null;
 		}
 
 		// Pause, hand back a result, resume the one below (if asked), stop, destroy.
@@ -399,11 +402,13 @@ namespace Android.App
 		// The requests still waiting for a result.
 		public static IReadOnlyList<ExternalRequest> PendingRequests { get { lock (ExternalRequests) return ExternalRequests.Where(r => r.WantsResult && !r.Answered).ToList(); } }
 
-		// Back: closes the keyboard, else the top dialog (if cancelable), else goes to the activity's OnBackPressed.
+		// Back: closes the keyboard, else the top dialog (if cancelable), else collapses an expanded
+		// action view, else goes to the activity's OnBackPressed.
 		public static void Back()
 		{
 			if (KeyboardShown) SetKeyboard(false);
 			else if (TopDialog != null) TopDialog.OnBackPressed();
+			else if (TopActivity?.ActionBar?.ExpandedItem?.CollapseActionView() == true) ShowExpandedActionView(TopActivity);
 			else TopActivity?.OnBackPressed();
 			RunPending();
 		}
@@ -700,6 +705,13 @@ namespace Android.App
 			return a.OptionsMenu;
 		}
 
+		// Shows the menu's expanded action view in the action bar, or none; a rebuilt menu starts collapsed.
+		static void ShowExpandedActionView(Activity a)
+		{
+			var menu = OptionsMenuOf(a);
+			a.ActionBar?.ShowExpanded(Enumerable.Range(0, menu.Size()).Select(menu.GetItem).FirstOrDefault(i => i.IsActionViewExpanded && i.ActionView != null));
+		}
+
 		static IEnumerable<FragmentBase> MenuFragments(Activity a)
 			=> a.PlatformFragments.AllFragments().Concat(a.SupportFragments?.AllFragments() ?? Enumerable.Empty<FragmentBase>())
 				.Where(f => f.HasOptionsMenu && f.MenuVisible && f.IsAdded && f.State >= FragmentManagerCore.CreatedState).ToList();
@@ -714,6 +726,7 @@ namespace Android.App
 			var ok = SelectMenuItem(a, item);
 			if ((item.ShowAs & ShowAsAction.CollapseActionView) != 0 && item.ActionView != null) ok |= item.ExpandActionView();
 			RunPending();
+			ShowExpandedActionView(a);
 			return ok;
 		}
 
@@ -798,10 +811,12 @@ namespace Android.App
 
 		// ---------------- the screen as text ----------------
 
-		static int _toastsShown;
+		static int _toastsShown, _requestsShown;
+		static string _clipboardShown;
 
 		// The screen as lines of text: the top activity (title, options menu), its views (type, id,
-		// text, state), showing dialogs, new toasts, notifications, and the last scripts per web view.
+		// text, state), showing dialogs, new toasts, notifications, the last scripts per web view, and
+		// what newly went to other apps or the clipboard.
 		public static string ScreenText(int scriptsPerWebView = 5)
 		{
 			var sb = new StringBuilder();
@@ -810,6 +825,7 @@ namespace Android.App
 			else
 			{
 				sb.AppendLine("== " + a.GetType().Name + (a.ActionBar != null && a.ActionBar.IsShowing ? " \"" + a.Title + "\"" + (a.ActionBar.DisplayHomeAsUp ? " [Up]" : "") : ""));
+				ShowExpandedActionView(a);
 				var menu = OptionsMenuOf(a);
 				var items = Enumerable.Range(0, menu.Size()).Select(menu.GetItem).Where(i => i.IsVisible).Select(i => (i.TitleFormatted?.ToString() ?? "") + "#" + (IdName(i.ItemId) ?? i.ItemId.ToString())).ToList();
 				if (items.Count > 0) sb.AppendLine("menu: " + string.Join(", ", items));
@@ -829,6 +845,12 @@ namespace Android.App
 			}
 			lock (Notifications) foreach (var kv in Notifications) sb.AppendLine("notification " + kv.Key + ": " + kv.Value);
 			foreach (var r in PendingRequests) sb.AppendLine("waiting: " + r);
+			lock (ExternalRequests)
+			{
+				foreach (var r in ExternalRequests.Skip(_requestsShown).Where(r => r.Kind == RequestKind.Activity && !r.WantsResult)) sb.AppendLine("started in another app: " + r.Target);
+				_requestsShown = ExternalRequests.Count;
+			}
+			if (Clipboard != _clipboardShown) sb.AppendLine("clipboard: " + (_clipboardShown = Clipboard));
 			if (KeyboardShown) sb.AppendLine("(keyboard shown)");
 			return sb.ToString();
 		}

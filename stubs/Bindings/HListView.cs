@@ -1,6 +1,6 @@
 // Plain stand-in for sephiroth's HListView library binding (IT.Sephiroth.Sandroid.Library.Widget):
 // a horizontal list that builds one child view per adapter item, rebuilds them when the adapter
-// reports a change, and raises ItemClick for PerformItemClick(position).
+// reports a change, and raises ItemClick when a row is tapped or for PerformItemClick(position).
 using System;
 using System.Collections.Generic;
 using Android.Content;
@@ -84,7 +84,10 @@ namespace IT.Sephiroth.Sandroid.Library.Widget
 			for (int i = 0; i < adapter.Count; i++) {
 				var row = adapter.GetView (i, null, this);
 				rows.Add (row);
-				if (row != null) AddView (row);
+				if (row == null) continue;
+				var position = i;
+				row.Click += (sender, e) => PerformItemClick (position);
+				AddView (row);
 			}
 		}
 

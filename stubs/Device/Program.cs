@@ -26,6 +26,9 @@ namespace Jalvotec.Device
   back | up                     go back | press Up in the action bar
   links ID                      list the links of the page a web view shows
   open ID URL                   let a web view navigate to URL
+  scroll ID TOP                 scroll a web view's page to TOP pixels (0: its top)
+  longpress ID URL              long-press the link to URL in a web view
+  context TITLE                 choose an item of the context menu
   file PATH | camera PATH       answer the pending file-pick or camera request with a file
   register [TOKEN]              answer the push service's registration request
   push ROOM SENDER DIRECT TEXT  deliver a push message (DIRECT is true or false)
@@ -70,7 +73,9 @@ namespace Jalvotec.Device
 			AndroidHost.Reset();
 			AndroidHost.RegisterResources(Path.Combine(dir, "Resources"), typeof(Resource));
 			AndroidHost.RegisterAssets(Path.Combine(dir, "Assets"));
-			AndroidHost.PreferencesFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Jalvotec", "shared_prefs");
+			// A phone always has the app's data folder; Create makes it where the user has none yet.
+			var data = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+			AndroidHost.PreferencesFolder = Path.Combine(data, "Jalvotec", "shared_prefs");
 			AndroidHost.CreateApplication();
 			AndroidHost.StartMainActivity();
 			AndroidHost.RunFor(TimeSpan.FromSeconds(1));
@@ -86,15 +91,27 @@ namespace Jalvotec.Device
 		}
 
 		/// <summary>
-		/// A view by its id name, or else the text view on screen that shows exactly that text.
+		/// A view by its id name, or else the shown text view that shows exactly that text.
 		/// </summary>
 		static Android.Views.View View(string idOrText)
 		{
 			var id = AndroidHost.IdOf(idOrText);
 			var view = id != null ? AndroidHost.FindView(id.Value)
-				: AndroidHost.AllViews(AndroidHost.ScreenRoot).OfType<TextView>().FirstOrDefault(v => v.Text == idOrText);
+				: AndroidHost.AllViews(AndroidHost.ScreenRoot).OfType<TextView>().FirstOrDefault(v => v.Text == idOrText && v.IsShown);
 			return view ?? throw new ArgumentException("no view " + idOrText + " on screen");
 		}
+
+		/// <summary>
+		/// The web view that is, or is inside, the named view.
+		/// </summary>
+		static WebView WebView(string id) =>
+			AndroidHost.AllViews(View(id)).OfType<WebView>().FirstOrDefault() ?? throw new ArgumentException("no web view in " + id);
+
+		/// <summary>
+		/// The text field that is, or is inside, the named view (a search view, for one).
+		/// </summary>
+		static TextView TextField(string id) =>
+			AndroidHost.AllViews(View(id)).OfType<TextView>().FirstOrDefault() ?? throw new ArgumentException("no text field in " + id);
 
 		static AndroidHost.ExternalRequest Pending =>
 			AndroidHost.PendingRequests.LastOrDefault() ?? throw new InvalidOperationException("no request is waiting for an answer");
@@ -110,10 +127,10 @@ namespace Jalvotec.Device
 					AndroidHost.Tap(View(rest));
 					break;
 				case "type":
-					AndroidHost.Type((TextView)View(words[0]), rest.Substring(words[0].Length).TrimStart(), replaceAll: true);
+					AndroidHost.Type(TextField(words[0]), rest.Substring(words[0].Length).TrimStart(), replaceAll: true);
 					break;
 				case "done":
-					AndroidHost.PressImeAction((TextView)View(words[0]), Android.Views.InputMethods.ImeAction.Done);
+					AndroidHost.PressImeAction(TextField(words[0]), Android.Views.InputMethods.ImeAction.Done);
 					break;
 				case "menu":
 					AndroidHost.ChooseMenuItem(AndroidHost.IdOf(words[0]) ?? throw new ArgumentException("no id " + words[0]));
@@ -128,12 +145,29 @@ namespace Jalvotec.Device
 					AndroidHost.PressUp();
 					break;
 				case "links":
-					var page = new HttpClient().GetStringAsync(((WebView)View(words[0])).Url).Result;
+					var web = WebView(words[0]);
+					var page = web.Url.StartsWith("http") ? new HttpClient().GetStringAsync(web.Url).Result : string.Empty;
 					foreach (Match link in Regex.Matches(page, "href=\"([^\"]+)\"[^>]*>([^<]*)<"))
 						Console.WriteLine("  " + link.Groups[2].Value + ": " + System.Net.WebUtility.HtmlDecode(link.Groups[1].Value));
+					// The app's own pages are drawn by script: their links are the web addresses in
+					// the data the app gave them, as render.js links them.
+					foreach (var url in AndroidHost.ScriptsOf(web).SelectMany(s => Regex.Matches(s, @"\bhttps?://[^\s<""\\]+").Select(m => m.Value)).Distinct())
+						Console.WriteLine("  " + url);
 					break;
 				case "open":
-					AndroidHost.Navigate((WebView)View(words[0]), words[1]);
+					AndroidHost.Navigate(WebView(words[0]), words[1]);
+					break;
+				case "scroll":
+					AndroidHost.ScrollWebView(WebView(words[0]), int.Parse(words[1]));
+					break;
+				case "longpress":
+					AndroidHost.LongPressLink(WebView(words[0]), words[1]);
+					break;
+				case "context":
+					var menu = AndroidHost.ContextMenu ?? throw new InvalidOperationException("no context menu is open");
+					var item = Enumerable.Range(0, menu.Size()).Select(menu.GetItem).FirstOrDefault(i => i.TitleFormatted.ToString() == rest)
+						?? throw new ArgumentException("no item " + rest);
+					AndroidHost.ChooseContextMenuItem(item.ItemId);
 					break;
 				case "file":
 					AndroidHost.AnswerFilePick(Pending, words[0]);

@@ -154,13 +154,16 @@ namespace Jalvotec.Tests
         public void UpdateReminderIsOfferedOnTheNextStart()
         {
             using var phone = new Phone();
+            phone.SignIn("anna@example.com", "anna-pass");
             Application.Context.GetSharedPreferences("UpdateChecker", FileCreationMode.Private).Edit()
                 .PutString(UpdateOfferingActivity.RemindKey, "9.0.0").Commit();
 
             phone.Start(phone.Folder);
 
-            phone.Until(() => AndroidHost.BackStack.OfType<UpdateOfferingActivity>().Any(), "the offer shows");
-            Assert.Contains("9.0.0", AndroidHost.BackStack.OfType<UpdateOfferingActivity>().Single().FindViewById<TextView>(Resource.Id.offer_update_text).Text);
+            phone.Until(() => phone.Top is UpdateOfferingActivity, "the offer shows on top");
+            Assert.Contains("9.0.0", Text("offer_update_text"));
+            phone.Do("tap Update");
+            Assert.Contains(AndroidHost.ExternalRequests, r => r.Intent.Action == Intent.ActionView && r.Intent.Data.ToString().StartsWith("market://"));
         }
     }
 }

@@ -1,6 +1,10 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Android.App;
+using Android.Content;
 using Android.Widget;
 using Jalvotec.Core;
 using Jalvotec.Droid;
@@ -11,14 +15,15 @@ using static Jalvotec.Tests.ServerFixture;
 namespace Jalvotec.Tests
 {
     /// <summary>
-    /// Noise level, adding a room or people, push notifications, upload and photo, on the Device.
+    /// Mentions, links and older history in a chat, noise level, adding a room or people, push
+    /// notifications, upload and photo, on the Device.
     /// </summary>
     [Collection("Phone")]
     public class LastJobsTests
     {
-        private static Phone InRoom(string roomName)
+        private static Phone InRoom(string roomName, Phone phone = null)
         {
-            var phone = new Phone();
+            phone = phone ?? new Phone();
             phone.SignIn("anna@example.com", "anna-pass");
             phone.Until(() => AndroidHost.AllViews(AndroidHost.ScreenRoot).OfType<TextView>().Any(v => v.Text == roomName), roomName + " shows");
             phone.Do("tap " + roomName);
@@ -27,6 +32,59 @@ namespace Jalvotec.Tests
         }
 
         private static bool Shows(string text) => AndroidHost.AllViews(AndroidHost.ScreenRoot).OfType<TextView>().Any(v => v.Text == text);
+
+        [Fact]
+        public void PickedMentionFillsInTheNameAndTheSentMessageCarriesIt()
+        {
+            using var phone = InRoom("general");
+            phone.Do("type messageField thanks @Bo");
+            phone.Do("tap Bob");
+            Assert.Equal("thanks @Bob ", phone.View<EditText>("messageField").Text);
+
+            phone.Do("tap send");
+
+            phone.Until(() => phone.Fixture.Server.State.HistoryJson(General).Contains("thanks @" + Bob), "the mention reaches the server");
+        }
+
+        [Fact]
+        public void LinkInTheChatOpensInTheBrowserOrIsCopiedOrShared()
+        {
+            using var phone = InRoom("general");
+            const string url = "http://example.com/page";
+            phone.Do("open conversation_history " + url);
+            Assert.Contains(AndroidHost.ExternalRequests, r => r.Intent.Action == Intent.ActionView && r.Intent.Data.ToString() == url);
+
+            phone.Do("longpress conversation_history " + url);
+            phone.Do("context Copy link");
+            Assert.Equal(url, AndroidHost.Clipboard);
+
+            phone.Do("longpress conversation_history " + url);
+            phone.Do("context Share link");
+            Assert.Contains(AndroidHost.ExternalRequests, r => r.Intent.Action == Intent.ActionSend && r.Intent.GetStringExtra(Intent.ExtraText) == url);
+        }
+
+        [Fact]
+        public void ScrollingToTheTopLoadsTheOlderPage()
+        {
+            using var newPhone = new Phone();
+            newPhone.OffThread(() =>
+            {
+                var bob = SignedIn(newPhone.Fixture.NewSession(), "bob@example.com", "bob-pass");
+                WaitUntil(() => bob.RosterItemManager.GetItemById(General) != null, "bob's roster holds general");
+                bob.OpenChat(General);
+                for (var i = 1; i <= 30; i++)
+                    bob.GetChatById(General).SendMessage("later " + i, MessageType.Text, null);
+                WaitUntil(() => newPhone.Fixture.Server.State.HistoryJson(General).Contains("later 30"), "the server holds bob's messages");
+                return bob;
+            });
+            using var phone = InRoom("general", newPhone);
+            phone.Until(() => phone.Scripts("conversation_history").Contains("later 30"), "the newest page shows");
+            Assert.DoesNotContain("Welcome to general", phone.Scripts("conversation_history"));
+
+            phone.Do("scroll conversation_history 0");
+
+            phone.Until(() => phone.Scripts("conversation_history").Contains("Welcome to general"), "the older page shows");
+        }
 
         [Fact]
         public void NoiseLevelIsSetForTheRoom()
@@ -117,6 +175,32 @@ namespace Jalvotec.Tests
             phone.Do("tap messageMenuTakePhoto");
             phone.Do("camera " + photo);
             phone.Until(() => phone.View<EditText>("messageField").Text.Contains(".jpg"), "the photo's url lands in the field");
+        }
+
+        [Fact]
+        public void CanceledUploadHidesItsDialogAndSendsNothing()
+        {
+            using var phone = InRoom("news");
+            Directory.CreateDirectory(phone.Folder);
+            var file = Path.Combine(phone.Folder, "slow.bin");
+            Process.Start("mkfifo", file).WaitForExit();
+            // Written slowly, so the upload outlasts a command, and within the pipe's buffer.
+            var writer = Task.Run(() =>
+            {
+                using var stream = new FileStream(file, FileMode.Open, FileAccess.Write, FileShare.Read);
+                for (var i = 0; i < 12; i++) { stream.Write(new byte[4096]); stream.Flush(); Thread.Sleep(200); }
+            });
+            phone.Do("tap messageMenu");
+            phone.Do("tap messageMenuUpload");
+            phone.Do("file " + file);
+            Assert.NotEmpty(AndroidHost.Dialogs);
+
+            phone.Do("back");
+
+            phone.Until(() => writer.IsCompleted, "the file is written");
+            phone.Do("wait 1");
+            Assert.Empty(AndroidHost.Dialogs);
+            Assert.Equal("", phone.View<EditText>("messageField").Text);
         }
     }
 }

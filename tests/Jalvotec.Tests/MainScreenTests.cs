@@ -61,6 +61,38 @@ namespace Jalvotec.Tests
         }
 
         [Fact]
+        public void FilterLeavesTheMatchingRoomsAndAnEmptyOneShowsAll()
+        {
+            using var _phone = new Phone();
+            _phone.SignIn("anna@example.com", "anna-pass");
+            _phone.Until(() => RowNames(_phone, "rosterList").Length == 2, "the rooms show");
+
+            _phone.Do("menu rosterSearch");
+            _phone.Do("type rosterSearch gen");
+            Assert.Equal(new[] { "general" }, RowNames(_phone, "rosterList"));
+
+            _phone.Do("type rosterSearch");
+            Assert.Equal(2, RowNames(_phone, "rosterList").Length);
+        }
+
+        [Fact]
+        public void NextUnreadOpensTheUnreadRoomThenLeavesTheScreenAsItIs()
+        {
+            using var _phone = new Phone();
+            _phone.SignIn("anna@example.com", "anna-pass");
+            _phone.Until(() => _phone.Session.RosterItemManager.GetItemById(General)?.UnreadCount > 0, "general has an unread message");
+
+            _phone.Do("menu nextUnread");
+            Assert.Equal("general", _phone.View<TextView>("titleText").Text);
+            _phone.Until(() => _phone.Session.RosterItemManager.GetItemById(General).UnreadCount == 0, "general is read");
+
+            _phone.Do("back");
+            _phone.Do("back");
+            _phone.Do("menu nextUnread");
+            Assert.Equal("Rooms", _phone.View<TextView>("genericTitle").Text);
+        }
+
+        [Fact]
         public void ChatSearchFindsAMessage()
         {
             using var _phone = new Phone();
