@@ -341,7 +341,6 @@ namespace Android.App
 			lock (ExternalRequests) ExternalRequests.Clear();
 			lock (Broadcasts) Broadcasts.Clear();
 			_toastsShown = _requestsShown = 0;
-			Clipboard = _clipboardShown = null;
 		}
 
 		// Pause, hand back a result, resume the one below (if asked), stop, destroy.

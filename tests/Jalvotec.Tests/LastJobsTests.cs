@@ -66,18 +66,18 @@ namespace Jalvotec.Tests
         [Fact]
         public void ScrollingToTheTopLoadsTheOlderPage()
         {
-            using var newPhone = new Phone();
-            newPhone.OffThread(() =>
+            using var phone = new Phone();
+            phone.OffThread(() =>
             {
-                var bob = SignedIn(newPhone.Fixture.NewSession(), "bob@example.com", "bob-pass");
+                var bob = SignedIn(phone.Fixture.NewSession(), "bob@example.com", "bob-pass");
                 WaitUntil(() => bob.RosterItemManager.GetItemById(General) != null, "bob's roster holds general");
                 bob.OpenChat(General);
                 for (var i = 1; i <= 30; i++)
                     bob.GetChatById(General).SendMessage("later " + i, MessageType.Text, null);
-                WaitUntil(() => newPhone.Fixture.Server.State.HistoryJson(General).Contains("later 30"), "the server holds bob's messages");
+                WaitUntil(() => phone.Fixture.Server.State.HistoryJson(General).Contains("later 30"), "the server holds bob's messages");
                 return bob;
             });
-            using var phone = InRoom("general", newPhone);
+            InRoom("general", phone);
             phone.Until(() => phone.Scripts("conversation_history").Contains("later 30"), "the newest page shows");
             Assert.DoesNotContain("Welcome to general", phone.Scripts("conversation_history"));
 
