@@ -93,10 +93,12 @@ namespace Jalvotec.Droid
 
 	    /// <summary>
 	    /// Switching chats always detaches the old one first; a null id, or an id the session does
-	    /// not know, leaves no chat attached.
+	    /// not know, leaves no chat attached. The typing subscription and the visible mark move
+	    /// with the chat.
 	    /// </summary>
 	    void UpdateChatId(string chatId)
 		{
+			HandleUserVisibleHintChanged(false);
 			DetachChat();
 
 			_chatId = chatId;
@@ -106,6 +108,7 @@ namespace Jalvotec.Droid
 			{
 				AttachChat();
 			}
+			HandleUserVisibleHintChanged(UserVisibleHint);
 		}
 
 		/// <summary>

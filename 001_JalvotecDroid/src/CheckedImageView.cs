@@ -44,7 +44,7 @@ namespace Jalvotec.Droid
             }
         }
 
-        public override int[] OnCreateDrawableState(int extraSpace)
+        protected override int[] OnCreateDrawableState(int extraSpace)
         {
             // One extra slot is reserved so the checked state can be merged into the array.
             return CheckedViewTools.ProcessDrawableState<CheckedImageView>(this, base.OnCreateDrawableState(extraSpace + 1));

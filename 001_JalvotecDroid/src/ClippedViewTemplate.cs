@@ -49,8 +49,10 @@ namespace Jalvotec.Droid
                 state.SetupBitmap(view.Width, view.Height);
             }
             baseDraw(canvas);
-            // The background is drawn into the mask each frame; the mask bitmap is never cleared
-            // between frames.
+            // Without a mask or a background there is no shape to clip to.
+            if (state.MaskBitmap == null || view.Background == null) return;
+            // The mask is cleared and the background drawn into it anew each frame.
+            state.MaskCanvas.DrawColor(Color.Transparent, PorterDuff.Mode.Clear);
             view.Background.Draw(state.MaskCanvas);
             canvas.DrawBitmap(state.MaskBitmap, 0, 0, state.Paint);
         }

@@ -66,7 +66,7 @@ namespace Jalvotec.Droid
 		{
 			var s = e.Text.ToString ();
 			// Password text is kept out of the log.
-			if (!_inputType.HasFlag (InputTypes.TextVariationPassword))
+			if (!IsPassword)
 				Android.Util.Log.Debug (string.Empty, s);
 		}
 
@@ -74,7 +74,7 @@ namespace Jalvotec.Droid
 		{
 			_valueEditableView.Text = value;
 			// Password values show one asterisk per character, e.g. "abc" becomes "***".
-			_valueView.Text = _inputType.HasFlag (InputTypes.TextVariationPassword) ? MakeDummyString (value) : value;
+			_valueView.Text = IsPassword ? MakeDummyString (value) : value;
 			// The user-change event fires only while editing, so code assignments stay silent.
 			if (IsInEditMode)
 				OnValueChangedByUser (value);
@@ -116,6 +116,20 @@ namespace Jalvotec.Droid
 			// raises ValueChangedByUser.
 			Value.Value = _valueEditableView.Text;
 			IsInEditMode = false;
+		}
+
+		/// <summary>
+		/// Read from the editor, so a password type left to the layout counts too; text and
+		/// numeric password variations both do.
+		/// </summary>
+		bool IsPassword
+		{
+			get
+			{
+				var inputType = _valueEditableView.InputType;
+				return inputType.HasFlag (InputTypes.TextVariationPassword) ||
+					(inputType & InputTypes.MaskClass) == InputTypes.ClassNumber && inputType.HasFlag (InputTypes.NumberVariationPassword);
+			}
 		}
 
 		string MakeDummyString(string value)

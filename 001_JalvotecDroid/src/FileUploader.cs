@@ -119,13 +119,14 @@ namespace Jalvotec.Droid
 
 		public void UploadRealFile (Java.IO.File file)
 		{
-			var dataStream = System.IO.File.OpenRead (file.AbsolutePath);
 			var length = file.Length ();
 			var fileName = file.Name;
-			// Substring(1) drops the leading dot, e.g. "a.jpg" gives "jpg". A name with no
-			// extension makes GetExtension return an empty string, and Substring(1) then throws.
-			var exts = Path.GetExtension (fileName).Substring (1);
+			// TrimStart drops the leading dot, e.g. "a.jpg" gives "jpg". A name with no extension
+			// gives an empty string, which has no type, so the default one is used.
+			var exts = Path.GetExtension (fileName).TrimStart ('.');
 			var mime = MimeTypeMap.Singleton.GetMimeTypeFromExtension (exts) ?? DefaultMime;
+			// Opened last, so nothing can throw between opening and handing it to the chat.
+			var dataStream = System.IO.File.OpenRead (file.AbsolutePath);
 			UploadFileImpl (dataStream, length, fileName, mime);
 		}
 
@@ -182,11 +183,12 @@ namespace Jalvotec.Droid
 
 			// "jpeg" is widened to both spellings so that "photo.jpg" isn't renamed to
 			// "photo.jpg.jpeg".
-			if (exts [0].ToLowerInvariant ().Equals ("jpeg")) {
+			if ("jpeg".Equals (exts [0]?.ToLowerInvariant ())) {
 				exts = new[] { "jpg", "jpeg" };
 			}
 
-			if (!MatchesExtension(fileName, exts)) {
+			// A type with no known extension keeps the display name as it is.
+			if (exts [0] != null && !MatchesExtension(fileName, exts)) {
 				// Example: "IMG_1" with type image/png becomes "IMG_1.png".
 				fileName += "." + exts [0];
 			}

@@ -45,8 +45,7 @@ namespace Jalvotec.Droid
 				// image 0 shows in slot 1 and image 2 wraps to slot 0.
 				_imageViews[(i + _offset)%length].SetImageResource(_imageResourceIds[i]);
 			}
-			// Wraps the offset so it stays in 0..count-1; an empty list makes both modulos divide
-			// by zero.
+			// Wraps the offset so it stays in 0..count-1; StartUpdating never cycles an empty list.
 			_offset = (_offset + 1)%_imageResourceIds.Count;
 		}
 
@@ -69,10 +68,10 @@ namespace Jalvotec.Droid
 
 		void StartUpdating()
 		{
-			if(_imageResourceIds != null)
+			if(_imageResourceIds != null && _imageResourceIds.Count > 0)
 			{
-				// A second start while already running posts another callback chain, so frames
-				// then advance more than once per FrameTime.
+				// A pending callback from an earlier start is dropped, so only one chain runs.
+				RemoveCallbacks(Update);
 				_updating = true;
 				Update();
 			}

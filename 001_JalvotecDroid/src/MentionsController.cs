@@ -47,7 +47,8 @@ namespace Jalvotec.Droid
 			_mentionsListView.SetAdapter(_mentionsAdapter);
 			_mentionsListView.ItemClick += HandleMentionItemClick;
 			// Suggestions arrive on the UI thread; the list hides itself when the room offers
-			// none.
+			// none. A subscription from an earlier call is released first.
+			_subscription?.Dispose();
 			_subscription = _room.MentionCompletions.SubscribeOnUIThread(SetVisibleMentions);
 		}
 

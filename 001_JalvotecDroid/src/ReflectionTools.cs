@@ -68,9 +68,12 @@ namespace Jalvotec.Droid
 			dynamic member = body.Member;
 
 			string fieldName = member.Name;
-			var view = (dynamic)member.GetValue(screenObject);
+			object view = member.GetValue(screenObject);
 
-			b.PutParcelable(fieldName, view.OnSaveInstanceState());
+			// The view's state methods are protected, so they are called through reflection; a
+			// dynamic call fails the access check.
+			var save = typeof(View).GetMethod("OnSaveInstanceState", BindingFlags.Instance | BindingFlags.NonPublic);
+			b.PutParcelable(fieldName, (IParcelable)save.Invoke(view, null));
 		}
 
 		/// <summary>
@@ -85,8 +88,9 @@ namespace Jalvotec.Droid
 			string fieldName = member.Name;
 
 			IParcelable viewState = b.GetParcelable(fieldName);
-			var view = (dynamic)member.GetValue(screenObject);
-			view.OnRestoreInstanceState(viewState);
+			object view = member.GetValue(screenObject);
+			var restore = typeof(View).GetMethod("OnRestoreInstanceState", BindingFlags.Instance | BindingFlags.NonPublic);
+			restore.Invoke(view, new object[] { viewState });
 		}
 	}
 }

@@ -241,6 +241,7 @@ namespace Jalvotec.Droid
 
 		protected override void OnSaveInstanceState (Bundle outState)
 		{
+			base.OnSaveInstanceState (outState);
 			int pos = 0;
 			// State is keyed by position among edit-text preferences, so save and restore depend
 			// on the same creation order.
@@ -251,6 +252,7 @@ namespace Jalvotec.Droid
 
 		protected override void OnRestoreInstanceState (Bundle savedInstanceState)
 		{
+			base.OnRestoreInstanceState (savedInstanceState);
 			int pos = 0;
 			foreach(var p in _allPreferences.OfType<EditTextPreference>()) {
 				p.RestoreState(savedInstanceState, pos++);

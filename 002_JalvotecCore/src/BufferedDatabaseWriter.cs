@@ -34,16 +34,19 @@ namespace Jalvotec.Core {
             // Holding the buffer lock for the whole run keeps new actions out of a batch that is
             // being written and cleared.
             lock (_actionsLock) {
-                _sqlConnection.RunInLockAndMeasure(() =>
-                    _sqlConnection.RunInTransaction(() => {
-                        foreach (var action in _actionsBuffer) {
-                            action.Invoke(_sqlConnection);
-                        }
-                    })
-                );
-                // The buffer is cleared only after the transaction returns. If an action throws,
-                // the whole batch stays queued for the next run.
-                _actionsBuffer.Clear();
+                try {
+                    _sqlConnection.RunInLockAndMeasure(() =>
+                        _sqlConnection.RunInTransaction(() => {
+                            foreach (var action in _actionsBuffer) {
+                                action.Invoke(_sqlConnection);
+                            }
+                        })
+                    );
+                } finally {
+                    // The buffer is cleared after the transaction returns. If an action throws,
+                    // the batch is rolled back and dropped, so it doesn't fail every later run.
+                    _actionsBuffer.Clear();
+                }
             }
         }
     }

@@ -569,7 +569,7 @@ namespace Jalvotec.Core
                         {
                             messagesPage.Add(CreateOTRMessage());
                         }
-                        var silencedPage = ListTools.ToReadOnlyCollection(InsertSilence(messagesPage, older: history));
+                        var silencedPage = ListTools.ToReadOnlyCollection(InsertSilence(messagesPage, newer: history));
                         if (history.Count == 0)
                         {
                             history.ResetAll(silencedPage);
@@ -699,7 +699,7 @@ namespace Jalvotec.Core
                     var insertStartIndex = oldHistory.FindIndex(m => m.Seq != null && m.Seq.Value >= newFirstSeq, 0);
                     // The step back includes the silence marker before that point, so the marker
                     // is removed and computed again.
-                    if (insertStartIndex > 0 && oldHistory[insertStartIndex] is SilenceMessage)
+                    if (insertStartIndex > 0 && oldHistory[insertStartIndex - 1] is SilenceMessage)
                     {
                         insertStartIndex--;
                     }

@@ -104,7 +104,7 @@ namespace Jalvotec.Core
         {
             // OTR is allowed if any accepted team either lets non-admins use it or is owned by
             // this account.
-            get { return _teams.Any(t => !t.AcceptPending && (!t.Profile.NonAdminsOtrDisabled || t.IsOwner)); }
+            get { lock (_teams) return _teams.Any(t => !t.AcceptPending && (!t.Profile.NonAdminsOtrDisabled || t.IsOwner)); }
         }
 
         [JsonIgnore] // derived
@@ -114,9 +114,10 @@ namespace Jalvotec.Core
             {
                 // Owning any team or membership is enough; otherwise some accepted team must allow
                 // dialogs for non-admins.
-                return _teams.Any(t => t.IsOwner)
-                    || Memberships.Any(m => m.IsOwner)
-                    || _teams.Any(t => !t.Profile.NonAdminsDialogsDisabled && !t.AcceptPending);
+                lock (_teams)
+                    return _teams.Any(t => t.IsOwner)
+                        || Memberships.Any(m => m.IsOwner)
+                        || _teams.Any(t => !t.Profile.NonAdminsDialogsDisabled && !t.AcceptPending);
             }
         }
 

@@ -39,7 +39,7 @@ namespace Jalvotec.Core
         public new JToken this[string key]
         {
             // A missing key yields null here instead of throwing.
-            get { return !base.ContainsKey(key) ? null : base[key]; }
+            get { lock (_sync) return !base.ContainsKey(key) ? null : base[key]; }
         }
 
         public T Get<T>(string key)
@@ -50,7 +50,10 @@ namespace Jalvotec.Core
             }
 
             JToken value;
-            if (!this.TryGetValue(key, out value))
+            bool found;
+            // Read under the lock that SyncWith and Set write under.
+            lock (_sync) found = this.TryGetValue(key, out value);
+            if (!found)
             {
                 return default(T);
             }
@@ -74,7 +77,9 @@ namespace Jalvotec.Core
             }
 
             JToken value;
-            if (this.TryGetValue(key, out value))
+            bool found;
+            lock (_sync) found = this.TryGetValue(key, out value);
+            if (found)
             {
                 // A stored JSON null is reported the same as a missing key.
                 if (value.Type == JTokenType.Null)

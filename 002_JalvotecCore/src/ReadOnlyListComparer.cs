@@ -21,7 +21,7 @@ namespace Jalvotec.Core
 
 			// XOR ignores order, so [a,b] and [b,a] hash alike, and pairs of equal elements cancel
 			// to zero.
-			return obj.Select(e => e.GetHashCode()).Aggregate(0, (a, b) => a ^ b);
+			return obj.Select(e => EqualityComparer<T>.Default.GetHashCode(e)).Aggregate(0, (a, b) => a ^ b);
 		}
 	}
 }

@@ -80,15 +80,16 @@ namespace Jalvotec.Core
 				.AddParameter("q", query, ParameterType.GetOrPost);
 
 			try {
-				_cancelationToken = new CancellationTokenSource();
-				IRestResponse<JObject> response = await _restClient.ExecuteRequestAsyncWithTimeout<JObject>(request, _cancelationToken);
+				var cancelationToken = _cancelationToken = new CancellationTokenSource();
+				IRestResponse<JObject> response = await _restClient.ExecuteRequestAsyncWithTimeout<JObject>(request, cancelationToken);
 
 				IEnumerable<MessageData> results = response.Data["results"].ToObject<IList<MessageData>>().Where(m => SearchResultsMessageTypes.Contains(m.Type));
 				IEnumerable<DecodedMessage> decodedMessages = results.Select(m => _chatMessageReceiver.DecodeMessage(_rosterItemId, m, highlightMentions: true));
 
 				// Cleared before publishing so a later Abort does not cancel a request that has
-				// finished.
-				_cancelationToken = null;
+				// finished. A newer search has put its own source there: this reply is stale.
+				if (Interlocked.CompareExchange(ref _cancelationToken, null, cancelationToken) != cancelationToken)
+					return;
 				IReadOnlyList<DecodedMessage> searchResults = decodedMessages.ToReadOnlyList();
 
 				_results.OnNext(searchResults);

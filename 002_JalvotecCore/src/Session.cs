@@ -594,8 +594,9 @@ namespace Jalvotec.Core
 		{
 			if (!IsActive) return;
 			var cookieRecord = _sqlConnection.RunInLockAndMeasure(() => _sqlConnection.Table<CookieRecord>().FirstOrDefault());
-			// Callers reach this only after a cookie record has been written or loaded; with none,
-			// cookieRecord is null here.
+			// With no cookie record, e.g. when a sign-in set none or a sign-out cleared the
+			// database before this reconnect, there is no session to open.
+			if (cookieRecord == null) return;
 			var sessionId = cookieRecord.Id;
 			var request = _restRequestFactory.Create("sessions/{session_id}", Method.GET)
 				.AddParameter("session_id", sessionId, ParameterType.UrlSegment);

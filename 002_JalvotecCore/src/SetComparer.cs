@@ -13,7 +13,7 @@ namespace Jalvotec.Core {
 
         public int GetHashCode(ISet<T> obj) {
             return obj == null ? 0 :
-                obj.Select(e => e.GetHashCode()).Aggregate(0, (a, b) => a ^ b);
+                obj.Select(e => EqualityComparer<T>.Default.GetHashCode(e)).Aggregate(0, (a, b) => a ^ b);
         }
     }
 }

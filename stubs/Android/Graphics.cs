@@ -147,6 +147,7 @@ namespace Android.Graphics
 		public int Width => Bitmap?.Width ?? 0;
 		public int Height => Bitmap?.Height ?? 0;
 		public void DrawBitmap(Bitmap bitmap, float left, float top, Paint paint) { }
+		public void DrawColor(Color color, PorterDuff.Mode mode) { }
 	}
 }
 
@@ -207,6 +208,8 @@ namespace Android.Text
 		ClassText = 1,
 		ClassNumber = 2,
 		ClassPhone = 3,
+		MaskClass = 0xf,
+		NumberVariationPassword = 0x10,
 		TextVariationUri = 0x10,
 		TextVariationEmailAddress = 0x20,
 		TextVariationPersonName = 0x60,

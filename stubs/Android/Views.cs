@@ -379,9 +379,9 @@ namespace Android.Views
 			if (attached) OnAttachedToWindow(); else OnDetachedFromWindow();
 		}
 
-		// ---- saved state: public, because the app reaches these through 'dynamic' ----
-		public virtual IParcelable OnSaveInstanceState() => null;
-		public virtual void OnRestoreInstanceState(IParcelable state) { }
+		// ---- saved state ----
+		protected virtual IParcelable OnSaveInstanceState() => null;
+		protected virtual void OnRestoreInstanceState(IParcelable state) { }
 
 		// ---- drawable state ----
 		int[] _drawableState;

@@ -394,14 +394,14 @@ namespace Android.Widget
 			return false;
 		}
 
-		public override IParcelable OnSaveInstanceState()
+		protected override IParcelable OnSaveInstanceState()
 		{
 			var b = new Bundle();
 			b.PutString("text", _text); b.PutInt("selStart", _selStart); b.PutInt("selEnd", _selEnd);
 			return b;
 		}
 
-		public override void OnRestoreInstanceState(IParcelable state)
+		protected override void OnRestoreInstanceState(IParcelable state)
 		{
 			if (!(state is Bundle b)) return;
 			Text = b.GetString("text") ?? "";
@@ -519,19 +519,7 @@ namespace Android.Widget
 
 	// ---- images and progress ----
 
-	// Lets ImageView make OnCreateDrawableState public while View keeps it protected.
-	public abstract class ImageViewBase : View
-	{
-		protected ImageViewBase(Context context) : base(context) { }
-		protected ImageViewBase(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		protected ImageViewBase(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
-		protected ImageViewBase(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
-
-		protected internal sealed override int[] OnCreateDrawableState(int extraSpace) => CreateImageDrawableState(extraSpace);
-		internal abstract int[] CreateImageDrawableState(int extraSpace);
-	}
-
-	public class ImageView : ImageViewBase
+	public class ImageView : View
 	{
 		Drawable _drawable;
 
@@ -551,9 +539,6 @@ namespace Android.Widget
 		public void SetImageDrawable(Drawable drawable) { _drawable = drawable; RequestLayout(); }
 		public void SetImageResource(int resId) => SetImageDrawable(resId == 0 ? null : Resources.GetDrawable(resId));
 		public void SetImageBitmap(Bitmap bm) => SetImageDrawable(new BitmapDrawable(Resources, bm));
-
-		public new virtual int[] OnCreateDrawableState(int extraSpace) => DefaultDrawableState(extraSpace);
-		internal override int[] CreateImageDrawableState(int extraSpace) => OnCreateDrawableState(extraSpace);
 
 		internal override void ContentSize(out int width, out int height)
 		{

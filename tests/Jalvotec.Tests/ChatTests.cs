@@ -59,6 +59,27 @@ namespace Jalvotec.Tests
         }
 
         [Fact]
+        public void OlderPageFromTheCacheGoesBeforeTheHistoryAndLeavesJustNowAtTheEnd()
+        {
+            var folder = _fixture.NewFolder();
+            var bob = SignedInChat("bob@example.com", "bob-pass", Secret, folder);
+            for (var i = 1; i <= 30; i++)
+                bob.SendMessage("cached " + i, MessageType.Text, null);
+            WaitUntil(() => CountInServer(_fixture, Secret, "cached 30") == 1, "the server holds the messages");
+            // Received messages reach the database in batches, at most 1.5 s apart.
+            System.Threading.Thread.Sleep(2000);
+
+            var again = OpenChat(_fixture.NewSession(folder), Secret);
+            WaitUntil(() => Find(again, "cached 30") != null, "the newest page shows");
+            again.RequestMoreHistory();
+            WaitUntil(() => Find(again, "cached 1") != null, "the older page shows");
+
+            var history = again.History.RunWithLock(h => h.ToList());
+            Assert.Single(history.OfType<JustNowMessage>());
+            Assert.IsType<JustNowMessage>(history.Last());
+        }
+
+        [Fact]
         public void OpenChatIsMarkedRead()
         {
             var anna = SignedInChat("anna@example.com", "anna-pass", General);

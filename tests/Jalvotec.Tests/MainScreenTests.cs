@@ -61,6 +61,28 @@ namespace Jalvotec.Tests
         }
 
         [Fact]
+        public void ChatSwitchedOnScreenShowsItsOwnTyping()
+        {
+            using var _phone = new Phone();
+            var bob = _phone.OffThread(() => SignedIn(_phone.Fixture.NewSession(), "bob@example.com", "bob-pass"));
+            _phone.SignIn("anna@example.com", "anna-pass");
+            _phone.Until(() => RowNames(_phone, "rosterList").Contains("news"), "news shows");
+            _phone.Do("row rosterList " + System.Array.IndexOf(RowNames(_phone, "rosterList"), "news"));
+            _phone.Do("menu nextUnread");
+            Assert.Equal("general", _phone.View<TextView>("titleText").Text);
+
+            _phone.OffThread(() =>
+            {
+                WaitUntil(() => bob.RosterItemManager.GetItemById(General) != null, "bob's roster holds general");
+                bob.OpenChat(General);
+                bob.GetChatById(General).SendTyping("hi");
+                return bob;
+            });
+
+            _phone.Until(() => _phone.View<TextView>("typingNames")?.Text == "Bob", "bob's typing shows");
+        }
+
+        [Fact]
         public void FilterLeavesTheMatchingRoomsAndAnEmptyOneShowsAll()
         {
             using var _phone = new Phone();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Jalvotec.Core;
 using Xunit;
 using static Jalvotec.Tests.ServerFixture;
@@ -74,6 +75,23 @@ namespace Jalvotec.Tests
 
             WaitUntil(() => loggedOut || !second.IsLoggedIn && second.RosterItemManager.CurrentAccount == null, "the session signs out");
             Assert.False(second.IsLoggedIn);
+        }
+
+        [Fact]
+        public void SignOutWhileReconnectingEndsTheReconnect()
+        {
+            using var fixture = new ServerFixture();
+            var session = SignedIn(fixture.NewSession(), "carol@acme.example", "carol-pass");
+            WaitUntil(() => fixture.Server.State.SocketCount(Carol) == 1, "carol is connected");
+            fixture.Server.State.DropSessionsOf(Carol);
+            WaitUntil(() => fixture.Server.State.SocketCount(Carol) == 0, "the server drops the socket");
+            Thread.Sleep(500);
+
+            session.Logout();
+            // The reconnect, three seconds after the loss, finds no cookie.
+            Thread.Sleep(3500);
+
+            Assert.False(session.IsLoggedIn);
         }
 
         [Fact]

@@ -102,6 +102,22 @@ namespace Jalvotec.Tests
         }
 
         [Fact]
+        public void FailedBufferedWriteIsDroppedAndTheNextIsWritten()
+        {
+            using var db = OpenDatabase();
+            db.CreateTable<DraftRecord>();
+            db.InsertOrReplace(new DraftRecord { ChatId = "r1", Text = "draft" });
+            var writer = new BufferedDatabaseWriter(db);
+
+            // The first batch runs at once and breaks the primary key.
+            Assert.ThrowsAny<Exception>(() => writer.EnqueueAction(c =>
+                c.Execute("insert into \"DraftRecord\" (\"ChatId\", \"Text\") values (?, ?)", "r1", "again")));
+            writer.EnqueueAction(c => c.InsertOrReplace(new DraftRecord { ChatId = "r2", Text = "next" }));
+
+            ServerFixture.WaitUntil(() => Count("DraftRecord") == 2, "the next batch is written");
+        }
+
+        [Fact]
         public void OlderLayoutCookieIsMigrated()
         {
             var cookies = "[" + CookieJson() + "]";
