@@ -311,8 +311,7 @@ namespace Jalvotec.Droid
 
 		public IRestRequest AddParameter(string name, object value, ParameterType type)
 		{
-			// ToPortable here goes from the portable kind to the library kind.
-			this._restRequest.AddParameter(name, value, type.ToPortable());
+			this._restRequest.AddParameter(name, value, type.ToRestSharp());
 			return this;
 		}
 
@@ -613,10 +612,10 @@ namespace Jalvotec.Droid
 		}
 
 		/// <summary>
-		/// Despite the name this converts the portable kind to the library kind; AddParameter
-		/// relies on it to pass the type through.
+		/// Maps the portable parameter kind to the library one; AddParameter relies on it to pass
+		/// the type through.
 		/// </summary>
-		public static RestSharp.ParameterType ToPortable(this ParameterType parameter)
+		public static RestSharp.ParameterType ToRestSharp(this ParameterType parameter)
 		{
 			switch (parameter)
 			{
