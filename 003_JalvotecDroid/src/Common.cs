@@ -137,9 +137,9 @@ namespace Jalvotec.Droid
 	{
 		private readonly Parameter _parameter;
 
-		public ParameterWrapper(Parameter p)
+		public ParameterWrapper(Parameter parameter)
 		{
-			this._parameter = p;
+			this._parameter = parameter;
 		}
 
 		public string Name
@@ -519,9 +519,9 @@ namespace Jalvotec.Droid
     {
         private readonly RestSharp.IRestResponse _response;
 
-        public RestResponseWrapper(RestSharp.IRestResponse x)
+        public RestResponseWrapper(RestSharp.IRestResponse response)
         {
-            this._response = x;
+            this._response = response;
         }
 
         public IList<IParameter> Headers
@@ -801,7 +801,7 @@ namespace Jalvotec.Droid
             NameValueCollection coll = HttpUtility.ParseQueryString(query);
             // SelectMany over GetValues flattens repeated keys into one pair per value, so
             // "a=1&a=2" yields ("a","1") and ("a","2") in order rather than one joined value.
-            return coll.AllKeys.SelectMany(coll.GetValues, (s1, s2) => Tuple.Create(s1, s2));
+            return coll.AllKeys.SelectMany(coll.GetValues, (key, value) => Tuple.Create(key, value));
         }
 
         public string UrlEncode(string str)
