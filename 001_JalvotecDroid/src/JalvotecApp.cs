@@ -183,8 +183,7 @@ namespace Jalvotec.Droid
 		Session CreateSession() {
 			var dirPath = Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.LocalApplicationData), "Jalvotec");
 			var dbPath = Path.Combine (dirPath, "settings.db");
-			var session = new Session (this, Configuration.BRAMETIA_REST_BASE_URL, Configuration.BRAMETIA_WS_URL, dbPath, MaxRooms);
-			return session;
+			return new Session (this, Configuration.BRAMETIA_REST_BASE_URL, Configuration.BRAMETIA_WS_URL, dbPath, MaxRooms);
 		}
 
 		public static void ShowToast(int textId, bool isLong=false) {

@@ -167,8 +167,7 @@ namespace Jalvotec.Droid
 			get
 			{
 				var pieces = GetPieces();
-				var result = pieces.Sum(p => p.Count);
-				return result;
+				return pieces.Sum(p => p.Count);
 			}
 		}
 

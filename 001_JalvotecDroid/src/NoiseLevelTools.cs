@@ -28,8 +28,7 @@ namespace Jalvotec.Droid
 			var noiseIndex = (int)n - 1;
 			var explicitIndex = isExplicit ? 1 : 0;
 
-			var iconId = NoiseIcons [noiseIndex, explicitIndex];
-			return iconId;
+			return NoiseIcons [noiseIndex, explicitIndex];
 		}
 
 		public static int GetNoiseIconIdForDialog(this NoiseLevel v)

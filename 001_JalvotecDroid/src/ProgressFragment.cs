@@ -87,8 +87,7 @@ namespace Jalvotec.Droid
 
 		public static ProgressFragment Get(Activity a)
 		{
-			var fragment = a.FragmentManager.FindFragmentByTag<ProgressFragment>(ThisFragmentTag);
-			return fragment;
+			return a.FragmentManager.FindFragmentByTag<ProgressFragment>(ThisFragmentTag);
 		}
 
 		public static void Hide(Activity a)

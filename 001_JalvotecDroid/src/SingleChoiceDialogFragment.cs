@@ -50,8 +50,7 @@ namespace Jalvotec.Droid
 
 
 
-			var alert = builder.Create();
-			return alert;
+			return builder.Create();
 		}
 
 		/// <summary>

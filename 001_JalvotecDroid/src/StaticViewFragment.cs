@@ -58,8 +58,7 @@ namespace Jalvotec.Droid
 		{
 			// attachToRoot is false because the fragment manager adds the returned view to the
 			// container itself.
-			var view = inflater.Inflate(LayoutId, container, false);
-			return view;
+			return inflater.Inflate(LayoutId, container, false);
 		}
 
 		protected void SetAllViewsToNull()

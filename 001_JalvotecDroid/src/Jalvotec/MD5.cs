@@ -18,8 +18,7 @@ namespace Jalvotec
             // The input is encoded as UTF-8 before hashing, so the same text always gives the same
             // digest.
             var bs = md.ComputeHash(Encoding.UTF8.GetBytes(src));
-            var sb = System.BitConverter.ToString (bs).Replace ("-", string.Empty).ToLowerInvariant ();
-            return sb;
+            return System.BitConverter.ToString (bs).Replace ("-", string.Empty).ToLowerInvariant ();
         }
     }
 }
