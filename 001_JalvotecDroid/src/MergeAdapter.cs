@@ -93,7 +93,7 @@ namespace Jalvotec.Droid
 		{
 			// Forwards the child's data changes so the merged list refreshes.
 			_pieces.Add(adapter);
-			((IAdapter)adapter).RegisterDataSetObserver(new CascadeDataSetObserver(this));
+			adapter.RegisterDataSetObserver(new CascadeDataSetObserver(this));
 		}
 
 		public virtual void AddView(View view)

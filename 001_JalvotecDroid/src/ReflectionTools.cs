@@ -54,7 +54,7 @@ namespace Jalvotec.Droid
 			dynamic member = body.Member;
 
 			string fieldName = member.Name;
-			var value = (T)restoreFunction(fieldName);
+			var value = restoreFunction(fieldName);
 			member.SetValue(screenObject, value);
 		}
 
