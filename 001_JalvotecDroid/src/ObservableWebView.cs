@@ -60,7 +60,7 @@ namespace Jalvotec.Droid
 		{
 			// EvaluateJavascript needs API 19; earlier versions load each script as a javascript:
 			// URL.
-			if ((int)Build.VERSION.SdkInt < 19)
+			if (Build.VERSION.SdkInt < BuildVersionCodes.Kitkat)
 			{
 				foreach (var script in scripts)
 				{
