@@ -109,8 +109,8 @@ namespace Jalvotec.Droid
 			canMakeNoise &= direct;
 
 			// Both preferences count as on when they have never been set.
-			var makeSound = canMakeNoise && sp.GetBoolean ("notificationSound", true);
-			var vibrate = canMakeNoise && sp.GetBoolean ("notificationVibration", true);
+			var makeSound = canMakeNoise && sp.GetBoolean (PreferenceKeys.NotificationSound, true);
+			var vibrate = canMakeNoise && sp.GetBoolean (PreferenceKeys.NotificationVibration, true);
 			var defaults = notification.Defaults;
 			SetNotificationDefaultsFlag (makeSound, NotificationDefaults.Sound, ref defaults);
 			SetNotificationDefaultsFlag (vibrate, NotificationDefaults.Vibrate, ref defaults);

@@ -113,8 +113,8 @@ namespace Jalvotec.Droid
 		void SetUpPreferences()
 		{
 			AddCategory ("Notifications");
-			_notificationsSoundPref = AddSimplePersistentSwitchPreference ("Sound", "notificationSound");
-			_notificationsVibratePref = AddSimplePersistentSwitchPreference ("Vibrate", "notificationVibration");
+			_notificationsSoundPref = AddSimplePersistentSwitchPreference ("Sound", PreferenceKeys.NotificationSound);
+			_notificationsVibratePref = AddSimplePersistentSwitchPreference ("Vibrate", PreferenceKeys.NotificationVibration);
 			
 			AddCategory ("Noise control");
 			_restrictedRooms = AddNoisePreference ("Restricted rooms");
