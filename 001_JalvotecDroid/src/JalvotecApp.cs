@@ -116,11 +116,11 @@ namespace Jalvotec.Droid
 			GlobalStop += () => Session.IsActive = false;
 			// The Android ID can be null. Crash reporting is then attached without a user
 			// identifier.
-			var ad = Android.Provider.Settings.Secure.GetString (this.ContentResolver, Android.Provider.Settings.Secure.AndroidId);
-			if (ad == null) {
+			var androidId = Android.Provider.Settings.Secure.GetString (this.ContentResolver, Android.Provider.Settings.Secure.AndroidId);
+			if (androidId == null) {
 				RaygunClient.Attach (Configuration.BRAMETIA_ANDROID_RAYGUN_API_KEY);
 			} else {
-				RaygunClient.Attach (Configuration.BRAMETIA_ANDROID_RAYGUN_API_KEY, ad);
+				RaygunClient.Attach (Configuration.BRAMETIA_ANDROID_RAYGUN_API_KEY, androidId);
 			}
 			SetImageLoaderSettings ();
 		    UpdateChecker.CheckForUpdatesInGooglePlay(this);

@@ -158,8 +158,8 @@ namespace Jalvotec.Droid
 
 		public override Java.Lang.Object GetItem(int position)
 		{
-			var x = GetAdapterAndPositionInPiece(position);
-			return x.Item1.GetItem(x.Item2);
+			var pieceAndPosition = GetAdapterAndPositionInPiece(position);
+			return pieceAndPosition.Item1.GetItem(pieceAndPosition.Item2);
 		}
 
 		public override int Count
@@ -183,8 +183,8 @@ namespace Jalvotec.Droid
 
 		public override int GetItemViewType(int position)
 		{
-			var x = GetAdapterAndPositionInPiece(position);
-			var piece = x.Item1;
+			var pieceAndPosition = GetAdapterAndPositionInPiece(position);
+			var piece = pieceAndPosition.Item1;
 			return piece.ItemViewType;
 		}
 
@@ -207,14 +207,14 @@ namespace Jalvotec.Droid
 
 		public override View GetView(int position, View convertView, ViewGroup parent)
 		{
-			var x = GetAdapterAndPositionInPiece(position);
-			return x.Item1.GetView(x.Item2, convertView, parent);
+			var pieceAndPosition = GetAdapterAndPositionInPiece(position);
+			return pieceAndPosition.Item1.GetView(pieceAndPosition.Item2, convertView, parent);
 		}
 
 		public override long GetItemId(int position)
 		{
-			var x = GetAdapterAndPositionInPiece(position);
-			return x.Item1.GetItemId(x.Item2);
+			var pieceAndPosition = GetAdapterAndPositionInPiece(position);
+			return pieceAndPosition.Item1.GetItemId(pieceAndPosition.Item2);
 		}
 
 		/// <summary>

@@ -14,9 +14,9 @@ namespace Jalvotec.Droid
     {
         public readonly T Data;
 
-        public RosterItemUICache(T x)
+        public RosterItemUICache(T data)
         {
-            Data = x;
+            Data = data;
         }
 
         // Cache this. Because we have recycled pools of these messages, it is
