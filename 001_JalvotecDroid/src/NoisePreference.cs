@@ -116,7 +116,7 @@ namespace Jalvotec.Droid
 
 		static IReadOnlyList<NoiseLevel> GetNoiseValues()
 		{
-			// Every enum member, Count included, in declaration order, so the dialog lists all of
+			// Every enum member, in declaration order, so the dialog lists all of
 			// them.
 			return ListTools.ToReadOnlyList (Enum.GetValues(typeof(NoiseLevel)).Cast<NoiseLevel>());
 		}
