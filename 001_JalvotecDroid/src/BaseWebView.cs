@@ -125,7 +125,7 @@ namespace Jalvotec.Droid
         {
             // Below API level 19, EvaluateJavascript is not available, so a javascript: URL is
             // used and no result comes back.
-            if ((int)Build.VERSION.SdkInt < 19)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Kitkat)
             {
                 LoadUrl("javascript:" + script);
             }
