@@ -47,12 +47,12 @@ namespace Jalvotec.Droid
 		{
 			base.BindToView();
 			_valueEditableView = View.FindViewById<EditText>(Resource.Id.valueEditableText);
-			_valueEditableView.TextChanged += new EventHandler<TextChangedEventArgs>(HandleEditableTextChanged);
+			_valueEditableView.TextChanged += HandleEditableTextChanged;
 			_valueView = View.FindViewById<TextView>(Resource.Id.value);
 			_valueEditableView.Hint = Title;
-			this.Click += new Action<SimplePreference>(HandleClick);
-			_valueEditableView.FocusChange += new EventHandler<View.FocusChangeEventArgs>(HandleFocusChange);
-			_valueEditableView.EditorAction += new EventHandler<TextView.EditorActionEventArgs>(HandleEditorAction);
+			this.Click += HandleClick;
+			_valueEditableView.FocusChange += HandleFocusChange;
+			_valueEditableView.EditorAction += HandleEditorAction;
 			// The default input type leaves the layout's own setting in place.
 			if(_inputType != default(InputTypes))
 			{
