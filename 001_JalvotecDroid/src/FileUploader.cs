@@ -32,9 +32,9 @@ namespace Jalvotec.Droid
 		Chat _chat;
 		readonly IDisposable _uploadSubscription;
 
-		public FileUploader(Fragment hostingFragment, Chat uploader)
+		public FileUploader(Fragment hostingFragment, Chat chat)
 		{
-			_chat = uploader;
+			_chat = chat;
 			_hostingFragment = hostingFragment;
 			_contentResolver = _hostingFragment.Activity.ContentResolver;
 
@@ -55,19 +55,19 @@ namespace Jalvotec.Droid
 			}
 		}
 		
-		protected virtual void OnUploadFinished (string obj)
+		protected virtual void OnUploadFinished (string url)
 		{
 			var handler = UploadFinished;
 			if (handler != null) {
-				handler (obj);
+				handler (url);
 			}
 		}
 		
-		protected virtual void HandleUploadProgressUpdated(double obj)
+		protected virtual void HandleUploadProgressUpdated(double progress)
 		{
 			var handler = UploadProgressChanged;
 			if (handler != null) {
-				handler(obj);
+				handler(progress);
 			}
 		}
 
@@ -123,8 +123,8 @@ namespace Jalvotec.Droid
 			var fileName = file.Name;
 			// TrimStart drops the leading dot, e.g. "a.jpg" gives "jpg". A name with no extension
 			// gives an empty string, which has no type, so the default one is used.
-			var exts = Path.GetExtension (fileName).TrimStart ('.');
-			var mime = MimeTypeMap.Singleton.GetMimeTypeFromExtension (exts) ?? DefaultMime;
+			var extension = Path.GetExtension (fileName).TrimStart ('.');
+			var mime = MimeTypeMap.Singleton.GetMimeTypeFromExtension (extension) ?? DefaultMime;
 			// Opened last, so nothing can throw between opening and handing it to the chat.
 			var dataStream = System.IO.File.OpenRead (file.AbsolutePath);
 			UploadFileImpl (dataStream, length, fileName, mime);
