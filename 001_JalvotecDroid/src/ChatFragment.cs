@@ -481,8 +481,8 @@ namespace Jalvotec.Droid
         void LoadNewItems(IList<DecodedMessage> messages)
         {
             var data = JsonSerializer.SharedSerializer.Serialize(messages);
-            var jsOlderPageCall = string.Format("window.model.loadNewItems({0});", data);
-            _historyContainer.RunJavascript(new[] { jsOlderPageCall });
+            var jsNewItemsCall = string.Format("window.model.loadNewItems({0});", data);
+            _historyContainer.RunJavascript(new[] { jsNewItemsCall });
             InsertPreviews(messages);
         }
 
@@ -683,7 +683,7 @@ namespace Jalvotec.Droid
                 Action<bool> handler = null;
                 // The handler removes itself before re-running, so it fires at most once, and the
                 // re-check repeats the wait if the keyboard is still visible.
-                handler = (bool kv) =>
+                handler = (bool keyboardVisible) =>
                 {
                     _chatsHost.KeyboardVisibleChanged -= handler;
                     RunWithoutKeyboard(a);
