@@ -164,10 +164,10 @@ namespace Jalvotec.Droid
 		/// </summary>
 		void HandleGlobalLayout(object sender, EventArgs e)
 		{
-			var screenHeight = _activityRootView.Height;
+			var contentHeight = _activityRootView.Height;
 			var displayHeight = WindowManager.DefaultDisplay.Height;
-			var heightDiff = (double)screenHeight / displayHeight;
-			KeyboardVisible.Value = heightDiff < 0.7;
+			var heightRatio = (double)contentHeight / displayHeight;
+			KeyboardVisible.Value = heightRatio < 0.7;
 		}
 
 		public void HideKeyboard()
@@ -322,9 +322,9 @@ namespace Jalvotec.Droid
 		readonly List<Action> _readyListeners = new List<Action>();
 		readonly Context _context;
 
-		public RoomWebViewClient(Context activity)
+		public RoomWebViewClient(Context context)
 		{
-			_context = activity;
+			_context = context;
 		}
 
 		/// <summary>
