@@ -84,11 +84,11 @@ namespace Jalvotec.Droid
             Settings.AllowFileAccess = true;
             Settings.AllowFileAccessFromFileURLs = false;
             Settings.AllowUniversalAccessFromFileURLs = false;
-            var w = new RoomWebViewClient (Context);
+            var client = new RoomWebViewClient (Context);
             // The ready callback is registered before the client is attached and the page is
             // loaded, so the load event cannot be missed.
-            w.RunWhenReady (OnReady);
-            SetWebViewClient (w);
+            client.RunWhenReady (OnReady);
+            SetWebViewClient (client);
             // Always set up the message receiver, just in case their page can show messages
 
             SetWebChromeClient(new RoomWebChromeClient ());
@@ -131,13 +131,13 @@ namespace Jalvotec.Droid
             }
             else
             {
-                EvaluateJavascript(script, _vc);
+                EvaluateJavascript(script, _valueCallback);
             }
         }
 
         /// <summary>
         /// One shared callback serves every view; script results are not used.
         /// </summary>
-        static readonly DummyValueCallback _vc = new DummyValueCallback ();
+        static readonly DummyValueCallback _valueCallback = new DummyValueCallback ();
     }
 }
