@@ -30,8 +30,8 @@ namespace Jalvotec.Droid
 			// descendant.
 			c.RefreshDrawableState ();
 			var checkable = c.AllChildViews ().OfType<Android.Widget.ICheckable> ();
-			foreach(var cc in checkable)
-				cc.Checked = isChecked;
+			foreach(var child in checkable)
+				child.Checked = isChecked;
 		}
 
 		[CLSCompliant(false)]
