@@ -104,7 +104,7 @@ namespace Jalvotec.Droid
 
         string GetEmptyScript(bool isEmpty, bool hasSearchTerm)
         {
-            return global::Jalvotec.Droid.WebViewContainer.GetRenderEmptyChatScript(new EmptyChatInfo {
+            return WebViewContainer.GetRenderEmptyChatScript(new EmptyChatInfo {
                 IsSearch = true,
                 IsEmpty = isEmpty,
                 HasSearchTerm = hasSearchTerm,
