@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Android.Views;
 using Android.Widget;
-using IT.Sephiroth.Sandroid.Library.Widget;
+using IT.Sephiroth.Android.Library.Widget;
 using Jalvotec.Core;
 
 namespace Jalvotec.Droid
@@ -52,7 +52,7 @@ namespace Jalvotec.Droid
 			_subscription = _room.MentionCompletions.SubscribeOnUIThread(SetVisibleMentions);
 		}
 
-		void HandleMentionItemClick (object sender, IT.Sephiroth.Sandroid.Library.Widget.AdapterView.ItemClickEventArgs e)
+		void HandleMentionItemClick (object sender, IT.Sephiroth.Android.Library.Widget.AdapterView.ItemClickEventArgs e)
 		{
 			// P2 is the clicked position, used as the adapter index.
 			var appendage = _mentionsAdapter[e.P2];

@@ -1,4 +1,4 @@
-// Plain stand-in for sephiroth's HListView library binding (IT.Sephiroth.Sandroid.Library.Widget):
+// Plain stand-in for sephiroth's HListView library binding (IT.Sephiroth.Android.Library.Widget):
 // a horizontal list that builds one child view per adapter item, rebuilds them when the adapter
 // reports a change, and raises ItemClick when a row is tapped or for PerformItemClick(position).
 using System;
@@ -9,7 +9,7 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 
-namespace IT.Sephiroth.Sandroid.Library.Widget
+namespace IT.Sephiroth.Android.Library.Widget
 {
 	public abstract class AdapterView : ViewGroup
 	{
