@@ -204,13 +204,3 @@ namespace Jalvotec.Core
         public static readonly T Instance = new T();
     }
 }
-
-namespace Jalvotec.Core.ExtraImplementations
-{
-    using System.Text.RegularExpressions;
-
-    public static class ExtraRegexOptions
-    {
-        public const RegexOptions CompiledOption = RegexOptions.Compiled;
-    }
-}

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
-using Jalvotec.Core.ExtraImplementations;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SQLite.Net;
@@ -16,7 +15,7 @@ namespace Jalvotec.Core
         /// Matches "@" followed by word characters; group 1 is the mention id looked up in the
         /// message's mention_names map.
         /// </summary>
-        private static readonly Regex EncodedMentionPattern = new Regex(@"@(\w+)", ExtraRegexOptions.CompiledOption);
+        private static readonly Regex EncodedMentionPattern = new Regex(@"@(\w+)", RegexOptions.Compiled);
         private readonly RosterItemManager _rosterItemManager;
 
         internal MentionsDecoder(RosterItemManager rosterItemManager)
