@@ -29,7 +29,7 @@ namespace Jalvotec.Core
         private Socket _socket;
         private readonly ChatMessageReceiver _chatMessageReceiver;
         private readonly SearchManager _searchManager;
-        private readonly RosterItemManager _dash;
+        private readonly RosterItemManager _rosterItemManager;
         private readonly string _device;
         private bool _isOffTheRecord = false;
         public readonly IObservable<bool> CanEnableOTRObservable;
@@ -53,14 +53,14 @@ namespace Jalvotec.Core
 		public readonly bool IsDialog;
         private readonly Uploader _uploader;
 
-		internal Chat(Socket socket, SQLiteConnection sqlConnection, ChatMessageReceiver chatMessageReceiver, RosterItemManager dash, Uploader uploader, SearchManager searchManager, string chatId, bool isDialog, string device)
+		internal Chat(Socket socket, SQLiteConnection sqlConnection, ChatMessageReceiver chatMessageReceiver, RosterItemManager rosterItemManager, Uploader uploader, SearchManager searchManager, string chatId, bool isDialog, string device)
 		{
             _socket = socket;
             // DistinctUntilChanged stops repeated true or false pushes from reaching subscribers
             // twice.
             IsLoading = _isLoading.AsObservable().DistinctUntilChanged();
             _device = device;
-			_dash = dash;
+			_rosterItemManager = rosterItemManager;
 			IsDialog = isDialog;
             _uploader = uploader;
             _searchManager = searchManager;
@@ -71,13 +71,13 @@ namespace Jalvotec.Core
 			Id = chatId;
 			// Dialogs are addressed on the wire by a combined id of both accounts. Rooms use their
 			// own id.
-			RawId = IsDialog ? GetDialogId(Id, _dash.CurrentAccount.Id) : Id;
-			_subscriptions.Add(_dash.RosterItems.Subscribe(UpdateRosterItem));
+			RawId = IsDialog ? GetDialogId(Id, _rosterItemManager.CurrentAccount.Id) : Id;
+			_subscriptions.Add(_rosterItemManager.RosterItems.Subscribe(UpdateRosterItem));
 			InitializeMentionsAndDraft();
             _silenceTimer.Completed += HandleSilenceTimerCompleted;
             // This is re-evaluated on each Teams push. It reads RosterItem at that moment, so it
             // is false until the roster item is known.
-            CanEnableOTRObservable = _dash.Teams.Select(t => RosterItem != null && RosterItem.OtrEnabled);
+            CanEnableOTRObservable = _rosterItemManager.Teams.Select(t => RosterItem != null && RosterItem.OtrEnabled);
 			_subscriptions.Add(CanEnableOTRObservable.Subscribe(x =>
 			{
 				_canChangeOffTheRecord = x;
@@ -137,7 +137,7 @@ namespace Jalvotec.Core
 		}
         public IObservable<bool> IsPinnedChanged
         {
-            get { return _dash.Account.NotNull().Select(_ => IsPinned); }
+            get { return _rosterItemManager.Account.NotNull().Select(_ => IsPinned); }
         }
 
         public void TogglePinned()
@@ -147,8 +147,8 @@ namespace Jalvotec.Core
 
         public bool IsPinned
         {
-            get { return _dash.CurrentAccount.Profile.GetChatPinned(Id, _device); }
-            set { _dash.CurrentAccount.Profile.SetChatPinned(Id, value, _device); }
+            get { return _rosterItemManager.CurrentAccount.Profile.GetChatPinned(Id, _device); }
+            set { _rosterItemManager.CurrentAccount.Profile.SetChatPinned(Id, value, _device); }
         }
 
         private void SetOTRFromServer(bool isOTR, bool doSave = true)
@@ -193,7 +193,7 @@ namespace Jalvotec.Core
 
         private void SendOTR(bool isOTR)
         {
-            var account = _dash.CurrentAccount;
+            var account = _rosterItemManager.CurrentAccount;
             if (account == null) return;
 
             var m = new UnicastMessageData()
@@ -221,7 +221,7 @@ namespace Jalvotec.Core
         {
             get
             {
-                var account = _dash.CurrentAccount;
+                var account = _rosterItemManager.CurrentAccount;
                 return account != null && account.Profile.Markdown;
             }
         }
@@ -362,7 +362,7 @@ namespace Jalvotec.Core
 
         private RosterItem GetMatchingRosterItem()
         {
-            return _dash.GetItemById(Id);
+            return _rosterItemManager.GetItemById(Id);
         }
 
 		private IReadOnlyList<Mention> GetAllowedMentions()
@@ -1044,7 +1044,7 @@ namespace Jalvotec.Core
 
             m = EncodeMentions(m);
 
-            var account = _dash.CurrentAccount;
+            var account = _rosterItemManager.CurrentAccount;
             m.From = new AccountData { Id = account.Id, Name = account.Name };
 
             return m;
@@ -1117,7 +1117,7 @@ namespace Jalvotec.Core
 
         public void SetNoiseLevel(NoiseLevel noiseLevel)
         {
-            _dash.CurrentAccount.Profile.SetNoiseLevel(noiseLevel, RawId);
+            _rosterItemManager.CurrentAccount.Profile.SetNoiseLevel(noiseLevel, RawId);
         }
 
         private void LoadDraft()
@@ -1159,7 +1159,7 @@ namespace Jalvotec.Core
 
         private void SendRead(long seq)
         {
-            _dash.MarkChatAsRead(RawId, seq);
+            _rosterItemManager.MarkChatAsRead(RawId, seq);
         }
 
         private void UpdateReadForSeq(long seq)
@@ -1288,7 +1288,7 @@ namespace Jalvotec.Core
 			return typingUsers
 				.Select(userId =>
 				{
-					var item = _dash.GetItemById(userId) as Dialog;
+					var item = _rosterItemManager.GetItemById(userId) as Dialog;
 					return item == null ? null : item.Name;
 				})
 				.NotNull()

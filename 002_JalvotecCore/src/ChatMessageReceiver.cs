@@ -17,7 +17,7 @@ namespace Jalvotec.Core
     {
         private static readonly ISet<string> ChatMessageTypes = new[] { "text", "on_record", "off_record" }.ToSet();
         private static readonly Regex HrefPattern = new Regex(@"https?://[^\s<>""]+");
-        private readonly RosterItemManager _dash;
+        private readonly RosterItemManager _rosterItemManager;
         private readonly MentionsDecoder _mentionsDecoder;
         private readonly BufferedDatabaseWriter _databaseWriter;
         private readonly bool _shouldInsertHrefsForInlineImages;
@@ -26,11 +26,11 @@ namespace Jalvotec.Core
         public event Action<DecodedMessage> MessageReceived;
 
         internal ChatMessageReceiver(IObservable<UnicastMessageData> socketMessages, SQLiteConnection sqlConnection,
-            RosterItemManager dash, bool shouldInsertHrefsForInlineImages)
+            RosterItemManager rosterItemManager, bool shouldInsertHrefsForInlineImages)
             : base(sqlConnection)
         {
-            _dash = dash;
-            _mentionsDecoder = new MentionsDecoder(dash);
+            _rosterItemManager = rosterItemManager;
+            _mentionsDecoder = new MentionsDecoder(rosterItemManager);
             _databaseWriter = new BufferedDatabaseWriter(sqlConnection);
             _shouldInsertHrefsForInlineImages = shouldInsertHrefsForInlineImages;
             socketMessages.Subscribe(Receive);
@@ -46,7 +46,7 @@ namespace Jalvotec.Core
 
         protected override IOption<DecodedMessage> ParseMessage(UnicastMessageData message)
         {
-            if (!ChatMessageTypes.Contains(message.Type) || message.RoomId == null || _dash.CurrentAccount == null)
+            if (!ChatMessageTypes.Contains(message.Type) || message.RoomId == null || _rosterItemManager.CurrentAccount == null)
                 return Option<DecodedMessage>.Empty;
             return Option.FromValue(DecodeMessage(ToChatId(message.RoomId), message));
         }
@@ -63,7 +63,7 @@ namespace Jalvotec.Core
         /// </summary>
         private void ReceiveHistory(UnicastMessageData message)
         {
-            if (_dash.CurrentAccount == null) return;
+            if (_rosterItemManager.CurrentAccount == null) return;
             var history = (JObject)message.Params["history"];
             var chatId = ToChatId(message.RoomId);
             var isOTR = history.Value<bool?>("off_record") ?? false;
@@ -85,7 +85,7 @@ namespace Jalvotec.Core
         /// </summary>
         private string ToChatId(string roomId)
         {
-            return _dash.CurrentAccount.RemoveSelfId(roomId);
+            return _rosterItemManager.CurrentAccount.RemoveSelfId(roomId);
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace Jalvotec.Core
         /// </summary>
         public DecodedMessage DecodeMessage(string chatId, MessageData m, bool withParams = true, bool highlightMentions = false)
         {
-            var account = _dash.CurrentAccount;
+            var account = _rosterItemManager.CurrentAccount;
             chatId = account == null ? chatId : ToChatId(chatId);
             var data = m.Params?["data"] as JObject;
             var text = m.Params?.Value<string>("text") ?? string.Empty;
@@ -103,7 +103,7 @@ namespace Jalvotec.Core
             var decoded = new DecodedMessage(chatId, data?.Value<string>("id"), m.Seq, m.Type,
                 fromId != null && fromId == account?.Id, fromId, m.Ts, data?.Value<string>("renderer"))
             {
-                FromName = m.From?.Name ?? (_dash.GetItemById(fromId) as Dialog)?.Name,
+                FromName = m.From?.Name ?? (_rosterItemManager.GetItemById(fromId) as Dialog)?.Name,
                 FromCss = fromId == null || account == null ? null : account.GetAccountColorHex(fromId),
                 IsFromRobot = m.From?.Status == "robot",
                 IsEdited = m.Params?.Value<bool?>("edited") ?? false,

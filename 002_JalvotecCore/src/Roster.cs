@@ -118,11 +118,11 @@ namespace Jalvotec.Core
     /// </summary>
     public class TeamsRoster
     {
-        private readonly RosterItemManager _dash;
+        private readonly RosterItemManager _rosterItemManager;
 
-        internal TeamsRoster(IObservable<IReadOnlyList<Team>> teams, RosterItemManager dash)
+        internal TeamsRoster(IObservable<IReadOnlyList<Team>> teams, RosterItemManager rosterItemManager)
         {
-            _dash = dash;
+            _rosterItemManager = rosterItemManager;
             Teams = teams.Select(t => t.OrderBy(team => team.Name, StringComparer.OrdinalIgnoreCase).ToReadOnlyList());
         }
 
@@ -134,7 +134,7 @@ namespace Jalvotec.Core
         /// </summary>
         public void ToggleTeamCollapsed(Team team)
         {
-            _dash.CurrentAccount.Profile.SetTeamCollapsed(team.Id, !team.IsCollapsed);
+            _rosterItemManager.CurrentAccount.Profile.SetTeamCollapsed(team.Id, !team.IsCollapsed);
         }
     }
 }

@@ -84,8 +84,8 @@ namespace Jalvotec.Core
 			}
 		}
 
-		private RosterItemManager _dash;
-		public RosterItemManager RosterItemManager => _dash;
+		private RosterItemManager _rosterItemManager;
+		public RosterItemManager RosterItemManager => _rosterItemManager;
 		public DialogsRoster DialogsRoster { get; private set; }
 		public ForumsRoster ForumsRoster { get; private set; }
 		public TeamsRoster TeamsRoster { get; private set; }
@@ -99,7 +99,7 @@ namespace Jalvotec.Core
 
 		public int MaxOpenedChats { get { return _maxOpenedChats; } set { _maxOpenedChats = value; } }
 
-		public string SelfAccountId => _dash.CurrentAccount != null ? _dash.CurrentAccount.Id : null;
+		public string SelfAccountId => _rosterItemManager.CurrentAccount != null ? _rosterItemManager.CurrentAccount.Id : null;
 
 		public Session(IJalvotecPlatform jalvotecPlatform,
 				 string restUrl, string wsUrl, string databasePath, int maxRooms)
@@ -137,7 +137,7 @@ namespace Jalvotec.Core
 
 			// A cached account means an earlier session exists, so the login is reported done
 			// before the socket confirms it.
-			if (_dash.CurrentAccount != null) SetLoginDone();
+			if (_rosterItemManager.CurrentAccount != null) SetLoginDone();
 			TryLoadCookieAndConnect();
 		}
 
@@ -164,12 +164,12 @@ namespace Jalvotec.Core
 		{
 			var cacheRepository = new CacheRepository(_sqlConnection);
 			_socket.StateChanged.Subscribe(HandleSocketStateChanged);
-			_dash = new RosterItemManager(() => CurrentOpenedChats, cacheRepository,
+			_rosterItemManager = new RosterItemManager(() => CurrentOpenedChats, cacheRepository,
 				_restRequestFactory, _jalvotecRestClient, _socket, _sqlConnection);
-			_chatMessageReceiver = new ChatMessageReceiver(_socket.ReceivedMessage, _sqlConnection, _dash, _jalvotecPlatform.ShouldInsertHrefsForInlineImages);
+			_chatMessageReceiver = new ChatMessageReceiver(_socket.ReceivedMessage, _sqlConnection, _rosterItemManager, _jalvotecPlatform.ShouldInsertHrefsForInlineImages);
 			_teamUpdater = new TeamUpdater(_restRequestFactory, _jalvotecRestClient);
-			_unreadManager = new UnreadManager(_dash.RosterItems);
-			TeamsRoster = new TeamsRoster(_dash.Teams, _dash);
+			_unreadManager = new UnreadManager(_rosterItemManager.RosterItems);
+			TeamsRoster = new TeamsRoster(_rosterItemManager.Teams, _rosterItemManager);
 
 			_uploader = new Uploader(this, _restRequestFactory, _jalvotecRestClient, _jalvotecPlatform.RestSharp);
 
@@ -181,14 +181,14 @@ namespace Jalvotec.Core
 					SendPresenceSingle(msg.OrgId);
 			});
 
-			_dash.TeamsSyncFinishedObservable.Subscribe(_ => HandleTeamsSyncFinished());
+			_rosterItemManager.TeamsSyncFinishedObservable.Subscribe(_ => HandleTeamsSyncFinished());
 		}
 
 		private void SetupModels()
 		{
-			DialogsRoster = new DialogsRoster(_teamUpdater, TeamsRoster, _dash.RosterItems);
-			ForumsRoster = new ForumsRoster(_teamUpdater, TeamsRoster, _dash.RosterItems);
-			SettingsController = new SettingsController(_dash, _restRequestFactory, _jalvotecRestClient);
+			DialogsRoster = new DialogsRoster(_teamUpdater, TeamsRoster, _rosterItemManager.RosterItems);
+			ForumsRoster = new ForumsRoster(_teamUpdater, TeamsRoster, _rosterItemManager.RosterItems);
+			SettingsController = new SettingsController(_rosterItemManager, _restRequestFactory, _jalvotecRestClient);
 		}
 
 		private void DeferTillLoggedIn(Action a)
@@ -229,13 +229,13 @@ namespace Jalvotec.Core
 				if (_openedChats.FirstOrDefault(c => c.Id == chatId) != null)
 					return false;
 
-				var rosterItem = _dash.GetItemById(chatId);
+				var rosterItem = _rosterItemManager.GetItemById(chatId);
 				if (rosterItem == null) return false;
 				var isDialog = rosterItem is Dialog;
 				var serverId = rosterItem.ServerId;
 
 				var chat = new Chat(_socket, _sqlConnection, _chatMessageReceiver,
-					_dash, _uploader, new SearchManager(
+					_rosterItemManager, _uploader, new SearchManager(
 						serverId,
 						_restRequestFactory, _jalvotecRestClient, 
 						_chatMessageReceiver), chatId, isDialog, _device);
@@ -428,7 +428,7 @@ namespace Jalvotec.Core
 
 		private void SendCheck()
 		{
-			var acc = _dash.CurrentAccount;
+			var acc = _rosterItemManager.CurrentAccount;
 			if (acc == null) return;
 			var m = new MulticastMessageData
 			{
@@ -439,7 +439,7 @@ namespace Jalvotec.Core
 			};
 
 			// Teams whose membership is still pending acceptance are not checked.
-			var teamIds = _dash.CurrentAccount.Memberships
+			var teamIds = _rosterItemManager.CurrentAccount.Memberships
 				.Where(x => !x.AcceptPending)
 				.Select(x => x.TeamId)
 				.ToList();
@@ -455,7 +455,7 @@ namespace Jalvotec.Core
 			// being dropped.
 			_socket.Close();
 			ClearDatabase();
-			_dash.Clear();
+			_rosterItemManager.Clear();
 			IsLoggedIn = false;
 
 			LoggedOut.Fire();

@@ -8,7 +8,7 @@ namespace Jalvotec.Core
 {
 	public class SettingsController
 	{
-		readonly RosterItemManager _dash;
+		readonly RosterItemManager _rosterItemManager;
 		readonly IRestRequestFactory _restRequestFactory;
 		readonly IRestClient _restClient;
 		Account _account;
@@ -18,13 +18,13 @@ namespace Jalvotec.Core
 		/// Subscribing keeps _account current; until the first value arrives the getters return
 		/// defaults.
 		/// </summary>
-		internal SettingsController (RosterItemManager dash, IRestRequestFactory restRequestFactory, IRestClient restClient)
+		internal SettingsController (RosterItemManager rosterItemManager, IRestRequestFactory restRequestFactory, IRestClient restClient)
 		{
-			_dash = dash;
+			_rosterItemManager = rosterItemManager;
 			_restClient = restClient;
 			_restRequestFactory = restRequestFactory;
 
-			dash.Account.Subscribe (AccountChanged);
+			rosterItemManager.Account.Subscribe (AccountChanged);
 		}
 
 		void AccountChanged (Account account)
@@ -46,9 +46,9 @@ namespace Jalvotec.Core
 			}
 			set
 			{
-                // Setters write to _dash.CurrentAccount, not _account, and send nothing to the
+                // Setters write to _rosterItemManager.CurrentAccount, not _account, and send nothing to the
                 // server.
-                _dash.CurrentAccount.Profile.RestrictedNoiseLevel = value;
+                _rosterItemManager.CurrentAccount.Profile.RestrictedNoiseLevel = value;
 			}
 		}
 
@@ -60,7 +60,7 @@ namespace Jalvotec.Core
 			}
 			set
 			{
-                _dash.CurrentAccount.Profile.UnrestrictedNoiseLevel = value;
+                _rosterItemManager.CurrentAccount.Profile.UnrestrictedNoiseLevel = value;
 			}
 		}
 
@@ -72,7 +72,7 @@ namespace Jalvotec.Core
 			}
 			set
 			{
-                _dash.CurrentAccount.Profile.SupportNoiseLevel = value;
+                _rosterItemManager.CurrentAccount.Profile.SupportNoiseLevel = value;
 
 			}
 		}
