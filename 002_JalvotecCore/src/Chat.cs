@@ -596,13 +596,13 @@ namespace Jalvotec.Core
                 Type = "sync",
                 Params = new JObject()
             };
-			JObject osyncData;
-			m.Params ["history"] = osyncData = new JObject ();
-			osyncData ["limit"] = HistoryPageSize;
+			JObject historyParams;
+			m.Params ["history"] = historyParams = new JObject ();
+			historyParams ["limit"] = HistoryPageSize;
             // Paging back sends the seq to load before. The first load sends the cached etag
             // instead.
-            if (seq != null) osyncData["seq"] = seq.Value;
-            else osyncData["etag"] = GetHistoryEtag(RawId);
+            if (seq != null) historyParams["seq"] = seq.Value;
+            else historyParams["etag"] = GetHistoryEtag(RawId);
 
 
             _socket.Send(m);
@@ -666,11 +666,11 @@ namespace Jalvotec.Core
                 // This is true when no current message has a seq. The bounds then become
                 // int.MinValue and int.MaxValue, so any page takes the older-page branch and calls
                 // ResetAll.
-                bool anyCurrentMessages = currentMessagesWithSequence.Count == 0;
+                bool noCurrentMessages = currentMessagesWithSequence.Count == 0;
                 var lastCurrentSeq =
-                    anyCurrentMessages ? int.MinValue : currentMessagesWithSequence.Last().Seq.Value;
+                    noCurrentMessages ? int.MinValue : currentMessagesWithSequence.Last().Seq.Value;
                 var firstCurrentSeq =
-                    anyCurrentMessages ? int.MaxValue : currentMessagesWithSequence.First().Seq.Value;
+                    noCurrentMessages ? int.MaxValue : currentMessagesWithSequence.First().Seq.Value;
 
                 var oldHistory = History;
 
@@ -682,7 +682,7 @@ namespace Jalvotec.Core
                 {
                     // old message page, e.g. restoring history after memory clean-up
                     var insertedPage = ListTools.ToReadOnlyCollection(InsertSilence(page, currentMessagesWithSequence));
-                    if (anyCurrentMessages)
+                    if (noCurrentMessages)
                     {
                         History.ResetAll(insertedPage);
                         SetOTRFromServer(isOTR);
@@ -1250,9 +1250,9 @@ namespace Jalvotec.Core
 			lock (_sync)
 			{
 				// Copy-on-write: a set already pushed to subscribers is never changed afterwards.
-				var sn = new HashSet<string>(_typingUsers);
-				updateAction(sn);
-				_typingUsers = sn;
+				var newTypingUsers = new HashSet<string>(_typingUsers);
+				updateAction(newTypingUsers);
+				_typingUsers = newTypingUsers;
 				_typingSubject.OnNext(_typingUsers);
 			}
 		}
@@ -1272,8 +1272,8 @@ namespace Jalvotec.Core
 		{
 			lock (_sync)
 			{
-				var sn = new HashSet<string>();
-				_typingUsers = sn;
+				var newTypingUsers = new HashSet<string>();
+				_typingUsers = newTypingUsers;
 				_typingSubject.OnNext(_typingUsers);
 			}
 		}
