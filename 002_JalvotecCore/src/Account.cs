@@ -61,8 +61,8 @@ namespace Jalvotec.Core
                 && string.IsNullOrEmpty(msg.RoomId)
                 && msg.Params["profile"] is Newtonsoft.Json.Linq.JObject)
             {
-                var params1 = (Newtonsoft.Json.Linq.JObject)msg.Params["profile"];
-                Profile.SyncWith(params1);
+                var profile = (Newtonsoft.Json.Linq.JObject)msg.Params["profile"];
+                Profile.SyncWith(profile);
                 return true;
             }
             return false;

@@ -33,16 +33,16 @@ namespace Jalvotec.Core
 			var watch = new Stopwatch();
 			watch.Start();
 
-			long ld, lw;
+			long lockWaitMilliseconds, lockHeldMilliseconds;
 			T ret;
 
 			lock (obj) {
-				// ld is the wait for the lock; after Restart, lw is the time func held it.
-				ld = watch.ElapsedMilliseconds;
+				// The wait for the lock is read first; after Restart, the watch times how long func holds it.
+				lockWaitMilliseconds = watch.ElapsedMilliseconds;
 				watch.Restart();
 				ret = func ();
 			}
-			lw = watch.ElapsedMilliseconds;
+			lockHeldMilliseconds = watch.ElapsedMilliseconds;
 			watch.Stop();
 
 			return ret;

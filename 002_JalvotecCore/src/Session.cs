@@ -262,7 +262,7 @@ namespace Jalvotec.Core
 			finally
 			{
 				stopwatch.Stop();
-				var e = stopwatch.ElapsedMilliseconds;
+				var elapsedMilliseconds = stopwatch.ElapsedMilliseconds;
 			}
 
 			return true;
@@ -727,14 +727,14 @@ namespace Jalvotec.Core
 		{
 			try
 			{
-				var ld = await CheckLoginMethodsImpl(email);
-				var enterprises = ld.Enterprises;
+				var loginDomains = await CheckLoginMethodsImpl(email);
+				var enterprises = loginDomains.Enterprises;
 				// A null entry stands for the public sign-in; any other value is an enterprise id
 				// that gets its own host.
-				var metharr = enterprises.Select(ent => ent == null
+				var loginMethods = enterprises.Select(ent => ent == null
 					? new LoginMethod(isEnterprise: false, url: "Jalvotec Teams", id: null)
 					: new LoginMethod(isEnterprise: true, url: ent + ".app.teamchat.example", id: ent)).ToList();
-				_loginMethodsSubject.OnNext(metharr);
+				_loginMethodsSubject.OnNext(loginMethods);
 			}
 			catch (Exception) {}
 		}
