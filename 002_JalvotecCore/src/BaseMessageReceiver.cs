@@ -59,12 +59,12 @@ namespace Jalvotec.Core
                 hasData = true;
                 foreach (var value in pref["value"].ToOption())
                 {
-                    foreach (var roomMembershipData in value.ToObject<T>(_nsSerializer).ToOption())
+                    foreach (var parsedValue in value.ToObject<T>(_nsSerializer).ToOption())
                     {
                         // The etag goes along with each value so the callback can compare
                         // versions.
                         var theirEtag = pref["etag"].ToObject<string>(_nsSerializer);
-                        action(roomMembershipData, theirEtag);
+                        action(parsedValue, theirEtag);
                     }
                 }
             }

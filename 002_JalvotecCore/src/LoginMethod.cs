@@ -9,9 +9,9 @@ public class LoginMethod {
     /// <summary>
     /// Id defaults to null when it is not supplied.
     /// </summary>
-    internal LoginMethod(bool isEnterprise, string url, string id = null) {
+    internal LoginMethod(bool isEnterprise, string displayName, string id = null) {
         IsEnterprise = isEnterprise;
-        DisplayName = url;
+        DisplayName = displayName;
         Id = id;
     }
 }

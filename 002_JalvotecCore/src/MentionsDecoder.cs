@@ -103,11 +103,11 @@ namespace Jalvotec.Core
             
         }
 
-        private Func<string, string, string> FormatMentionHtml(Account accountManager, SQLiteConnection sqlConnection)
+        private Func<string, string, string> FormatMentionHtml(Account selfAccount, SQLiteConnection sqlConnection)
         {
             return (mentionId, mentionName) =>
             {
-                var style = GetStyleForMention(accountManager, sqlConnection, mentionId);
+                var style = GetStyleForMention(selfAccount, sqlConnection, mentionId);
                 // The name is HTML-encoded so a display name cannot inject markup; the style comes
                 // only from the fixed formats above.
                 return string.Format("<span style=\"{0}\">@{1}</span>", style, WebUtility.HtmlEncode(mentionName));
@@ -115,9 +115,9 @@ namespace Jalvotec.Core
 
         }
 
-        internal string DecodeMentionsHtml(MessageData message, string text, Account accountManager,  SQLiteConnection sqlConnection)
+        internal string DecodeMentionsHtml(MessageData message, string text, Account selfAccount,  SQLiteConnection sqlConnection)
         {
-            return DecodeMentionsGeneric(message.Params, text, FormatMentionHtml(accountManager, sqlConnection));
+            return DecodeMentionsGeneric(message.Params, text, FormatMentionHtml(selfAccount, sqlConnection));
         }
 
         #endregion

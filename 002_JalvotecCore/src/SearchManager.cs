@@ -18,7 +18,7 @@ namespace Jalvotec.Core
 		public const string SearchHighlightStartMarker = "★";
 		public const string SearchHighlightEndMarker = "☆";
 
-		CancellationTokenSource _cancelationToken;
+		CancellationTokenSource _cancellationSource;
 		readonly IRestRequestFactory _restRequestFactory;
 		readonly IRestClient _restClient;
 		readonly ChatMessageReceiver _chatMessageReceiver;
@@ -57,10 +57,10 @@ namespace Jalvotec.Core
 		/// </summary>
 		public void Abort ()
 		{
-			var token = Interlocked.Exchange (ref _cancelationToken, null);
+			var source = Interlocked.Exchange (ref _cancellationSource, null);
 
 			try {
-				token?.Cancel ();
+				source?.Cancel ();
 			} catch (Exception ex) {
 				Debug.WriteLine ("");
 				Debug.WriteLine (ex);
@@ -80,15 +80,15 @@ namespace Jalvotec.Core
 				.AddParameter("q", query, ParameterType.GetOrPost);
 
 			try {
-				var cancelationToken = _cancelationToken = new CancellationTokenSource();
-				IRestResponse<JObject> response = await _restClient.ExecuteRequestAsyncWithTimeout<JObject>(request, cancelationToken);
+				var cancellationSource = _cancellationSource = new CancellationTokenSource();
+				IRestResponse<JObject> response = await _restClient.ExecuteRequestAsyncWithTimeout<JObject>(request, cancellationSource);
 
 				IEnumerable<MessageData> results = response.Data["results"].ToObject<IList<MessageData>>().Where(m => SearchResultsMessageTypes.Contains(m.Type));
 				IEnumerable<DecodedMessage> decodedMessages = results.Select(m => _chatMessageReceiver.DecodeMessage(_rosterItemId, m, highlightMentions: true));
 
 				// Cleared before publishing so a later Abort does not cancel a request that has
 				// finished. A newer search has put its own source there: this reply is stale.
-				if (Interlocked.CompareExchange(ref _cancelationToken, null, cancelationToken) != cancelationToken)
+				if (Interlocked.CompareExchange(ref _cancellationSource, null, cancellationSource) != cancellationSource)
 					return;
 				IReadOnlyList<DecodedMessage> searchResults = decodedMessages.ToReadOnlyList();
 

@@ -732,8 +732,8 @@ namespace Jalvotec.Core
 				// A null entry stands for the public sign-in; any other value is an enterprise id
 				// that gets its own host.
 				var loginMethods = enterprises.Select(ent => ent == null
-					? new LoginMethod(isEnterprise: false, url: "Jalvotec Teams", id: null)
-					: new LoginMethod(isEnterprise: true, url: ent + ".app.teamchat.example", id: ent)).ToList();
+					? new LoginMethod(isEnterprise: false, displayName: "Jalvotec Teams", id: null)
+					: new LoginMethod(isEnterprise: true, displayName: ent + ".app.teamchat.example", id: ent)).ToList();
 				_loginMethodsSubject.OnNext(loginMethods);
 			}
 			catch (Exception) {}
