@@ -35,8 +35,8 @@ namespace Jalvotec.Core
 
         private void RunAllAndClear ()
         {
-            foreach (var a in _actions) {
-                a();
+            foreach (var action in _actions) {
+                action();
             }
             _actions.Clear();
         }
@@ -51,15 +51,15 @@ namespace Jalvotec.Core
         {
         }
 
-        public void Add(Action a)
+        public void Add(Action action)
         {
             lock (_sync)
             {
                 if (_isDeferring) {
-                    _actions.Add(a);
+                    _actions.Add(action);
                 } else {
                     // Runs inline under the lock, keeping order with any backlog still draining.
-                    a();
+                    action();
                 }
             }
         }

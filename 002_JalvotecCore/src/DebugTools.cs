@@ -6,15 +6,15 @@ namespace Jalvotec.Core
 	public static class DebugTools
 	{
 		/// <summary>
-		/// Runs a synchronously; the elapsed time is not reported anywhere.
+		/// Runs action synchronously; the elapsed time is not reported anywhere.
 		/// </summary>
-		public static void Measure(Action a,string description)
+		public static void Measure(Action action,string description)
 		{
 			var watch = new Stopwatch();
 
 			watch.Start();
 
-			a(); // <-- The method which you want to measure
+			action(); // <-- The method which you want to measure
 
 			watch.Stop();
 		}

@@ -7,6 +7,6 @@ namespace Jalvotec.Core
     /// </summary>
     public interface IThreadRunner
     {
-        void Run (Action a);
+        void Run (Action action);
     }
 }

@@ -21,14 +21,14 @@ namespace Jalvotec.Core {
         }
 
         /// <summary>
-        /// Returns a list view over src: f1 converts items when reading and f2 converts them back
-        /// when writing.
+        /// Returns a list view over src: toDestination converts items when reading and toSource
+        /// converts them back when writing.
         /// </summary>
         public static IList<TDestination> MutableProjection
             <TSource, TDestination>(this IList<TSource> src,
-            Func<TSource, TDestination> f1, Func<TDestination, TSource> f2)
+            Func<TSource, TDestination> toDestination, Func<TDestination, TSource> toSource)
         {
-            return new MutableProjectedList<TSource, TDestination>(src, f1, f2);
+            return new MutableProjectedList<TSource, TDestination>(src, toDestination, toSource);
         }
 
         public static IReadOnlyList<T> ToReadOnlyList<T>(this IEnumerable<T> items) {

@@ -191,9 +191,9 @@ namespace Jalvotec.Core
 			SettingsController = new SettingsController(_rosterItemManager, _restRequestFactory, _jalvotecRestClient);
 		}
 
-		private void DeferTillLoggedIn(Action a)
+		private void DeferTillLoggedIn(Action action)
 		{
-			_loggedInActions.Add(a);
+			_loggedInActions.Add(action);
 		}
 
 		private void HandleSocketStateChanged(SocketState state)

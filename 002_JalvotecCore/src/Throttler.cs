@@ -93,9 +93,9 @@ namespace Jalvotec.Core
 
         private class InlineThreadRunner : IThreadRunner
         {
-            public void Run(Action a)
+            public void Run(Action action)
             {
-                a();
+                action();
             }
         }
     }
