@@ -549,13 +549,12 @@ namespace Jalvotec.Core
                         query = query.SkipWhile(m => m.Seq >= beforeSeq.Value);
                     }
                     // The page is flipped back to oldest-first before it is inserted.
-                    var page = query.Take(HistoryPageSize).Reverse().Select(m =>
+                    return query.Take(HistoryPageSize).Reverse().Select(m =>
                         {
                             // Messages past the roster item's ReadSeq are flagged as new.
                             var isNew = m.Seq > readSeq;
                             return new DecodedMessage(m, isNew);
                         }).ToList();
-                    return page;
                 });
             var anyMessages = messagesPage.Count > 0;
             if (anyMessages)
@@ -753,8 +752,7 @@ namespace Jalvotec.Core
         private DecodedMessage CreateOTRMessage()
         {
             var ts = DateTimeExtension.ToTimestamp(DateTime.UtcNow);
-            var message = new DecodedMessage(Id, null, null, "off_record", false, null, ts, "text");
-            return message;
+            return new DecodedMessage(Id, null, null, "off_record", false, null, ts, "text");
         }
 
         private static void SetToNullIfSilence(ref DecodedMessage message)
@@ -1272,8 +1270,7 @@ namespace Jalvotec.Core
 		{
 			lock (_sync)
 			{
-				var newTypingUsers = new HashSet<string>();
-				_typingUsers = newTypingUsers;
+				_typingUsers = new HashSet<string>();
 				_typingSubject.OnNext(_typingUsers);
 			}
 		}

@@ -39,7 +39,7 @@ namespace Jalvotec.Core
             if (parameters == null || parameters.SelectToken("data.mention_names") == null)
                 return text;
             var namesDictionary = parameters.SelectToken("data.mention_names").Parse<IDictionary<string, string>>();
-            var formattedText = EncodedMentionPattern.Replace(
+            return EncodedMentionPattern.Replace(
                 text,
                 match =>
                 {
@@ -52,7 +52,6 @@ namespace Jalvotec.Core
                     return match.Value;
                 }
             );
-            return formattedText;
         }
 
         internal string DecodeMentionsPlain(MessageData message, string text)

@@ -252,9 +252,7 @@ namespace Jalvotec.Core
 
 				// A new list is built and swapped in rather than changed in place, so readers of
 				// the volatile field and earlier subscribers keep a consistent snapshot.
-				var openedChats = _openedChats.Append(chat).ToReadOnlyList();
-
-				_openedChats = openedChats;
+				_openedChats = _openedChats.Append(chat).ToReadOnlyList();
 				_openedChatsSubject.OnNext(_openedChats);
 				foreach (var r in new Roster[] { DialogsRoster, ForumsRoster })
 					r.ClearFilter();
@@ -398,8 +396,7 @@ namespace Jalvotec.Core
 			get {
 				var localNow = DateTime.Now;
 				var utcNow = localNow.ToUniversalTime();
-				var tzOffset = (utcNow - localNow).TotalHours;
-				return tzOffset;
+				return (utcNow - localNow).TotalHours;
 			}
 		}
 
@@ -756,8 +753,7 @@ namespace Jalvotec.Core
 		public string GetEnterpriseLoginUrl(string email, string enterpriseId)
 		{
 			var baseUrl = _jalvotecRestClient.BaseUrl;
-			var url = $"{baseUrl}/saml/v2/{enterpriseId}/auth?state=jalvotec://app?token=";
-			return url;
+			return $"{baseUrl}/saml/v2/{enterpriseId}/auth?state=jalvotec://app?token=";
 		}
 
 		private static bool CheckUrl(Uri url)

@@ -111,9 +111,7 @@ namespace Jalvotec.Core
 
 			var response = await _rest.ExecuteRequestAsyncWithTimeout (request);
 
-			bool isGranted = response.StatusCode == System.Net.HttpStatusCode.NoContent;
-
-			return isGranted;
+			return response.StatusCode == System.Net.HttpStatusCode.NoContent;
 		}
 	}
 }
