@@ -1037,7 +1037,7 @@ namespace Jalvotec.Core
 			if (dialog != null && dialog.Presence == Presence.Stealth)
 			{
 				// In a dialog with a stealth peer, that peer is listed in notify_ids.
-				jsonData ["notify_ids"] = new JArray((object[])ListTools.AsArray(dialog.Id));
+				jsonData ["notify_ids"] = new JArray(ListTools.AsArray(dialog.Id));
 			}
 
             m = EncodeMentions(m);
