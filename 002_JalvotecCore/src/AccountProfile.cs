@@ -12,7 +12,7 @@ namespace Jalvotec.Core
     {
         private const string AppIconBadgeDisabledKey = "app_icon_badge_disabled";
         private const string PushNotificationsDisabledKey = "push_notifications_disabled";
-        private const string DisabledTeamPrefix = "org_collapsed_";
+        private const string CollapsedTeamPrefix = "org_collapsed_";
 
         /// <summary>
         /// Sample: For Desktop => desktop_room_pinned_12345678-abcd-09ef-7676-123121, For Gtalk/GChat => gtalk_room_pinned_12345678-abcd-09ef-7676-123121
@@ -55,15 +55,15 @@ namespace Jalvotec.Core
             {
                 // Only keys with the prefix and a true value count; the team id is the rest of the
                 // key.
-                return this.Where(p => p.Key.StartsWith(DisabledTeamPrefix, StringComparison.Ordinal) && p.Value.Value<bool>())
-                           .Select(p => p.Key.Substring(DisabledTeamPrefix.Length))
+                return this.Where(p => p.Key.StartsWith(CollapsedTeamPrefix, StringComparison.Ordinal) && p.Value.Value<bool>())
+                           .Select(p => p.Key.Substring(CollapsedTeamPrefix.Length))
                            .ToSet();
             }
         }
 
         internal void SetTeamCollapsed(string teamId, bool isCollapsed)
         {
-            var key = DisabledTeamPrefix + teamId;
+            var key = CollapsedTeamPrefix + teamId;
             Set(key, isCollapsed);
         }
 

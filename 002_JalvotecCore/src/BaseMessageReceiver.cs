@@ -54,16 +54,16 @@ namespace Jalvotec.Core
             where T : class
         {
             var hasData = false;
-            foreach (var pref in ps.GetOption(name).NotNull())
+            foreach (var entry in ps.GetOption(name).NotNull())
             {
                 hasData = true;
-                foreach (var value in pref["value"].ToOption())
+                foreach (var value in entry["value"].ToOption())
                 {
                     foreach (var parsedValue in value.ToObject<T>(_nsSerializer).ToOption())
                     {
                         // The etag goes along with each value so the callback can compare
                         // versions.
-                        var theirEtag = pref["etag"].ToObject<string>(_nsSerializer);
+                        var theirEtag = entry["etag"].ToObject<string>(_nsSerializer);
                         action(parsedValue, theirEtag);
                     }
                 }
