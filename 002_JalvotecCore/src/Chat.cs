@@ -1054,7 +1054,7 @@ namespace Jalvotec.Core
             var textValue = messageParams["text"].Value<string>();
 
             JObject mentionedNames = null;
-            List<string> mentionedTeamIds = null;
+            List<string> mentionedDialogIds = null;
             List<string> mentionedRoomIds = null;
             if (textValue.IndexOf('@') < 0) return message;
 
@@ -1091,8 +1091,8 @@ namespace Jalvotec.Core
                     }
                     else
                     {
-                        if (mentionedTeamIds == null) mentionedTeamIds = new List<string>();
-                        mentionedTeamIds.Add(mention.Id);
+                        if (mentionedDialogIds == null) mentionedDialogIds = new List<string>();
+                        mentionedDialogIds.Add(mention.Id);
                     }
                 }
             }
@@ -1102,9 +1102,9 @@ namespace Jalvotec.Core
             {
                 messageParams["data"]["mention_names"] = mentionedNames;
             }
-            if (mentionedTeamIds != null)
+            if (mentionedDialogIds != null)
             {
-                messageParams["data"]["mention_ids"] = new JArray(mentionedTeamIds.Distinct().ToList());
+                messageParams["data"]["mention_ids"] = new JArray(mentionedDialogIds.Distinct().ToList());
             }
             if (mentionedRoomIds != null)
             {
