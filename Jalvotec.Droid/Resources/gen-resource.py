@@ -24,7 +24,7 @@ CLASS_NAMES = {
     "plurals": "Plurals", "raw": "Raw", "string": "String", "style": "Style",
     "styleable": "Styleable", "transition": "Transition", "xml": "Xml",
 }
-CODE_DIRS = ["src", "../003_JalvotecDroid/src"]
+CODE_DIRS = ["src"]
 CODE_REF = re.compile(r"(?<![\w.])Resource\.(\w+)\.(\w+)")
 
 
